@@ -83,10 +83,18 @@ internal static class OfflinePrerequisites
                 Directory.CreateDirectory(parent);
                 EnsureNoReparsePoints(parent);
 
+#if NET
                 await using var source = assembly.GetManifestResourceStream(file.ResourceName)
+#else
+                using var source = assembly.GetManifestResourceStream(file.ResourceName)
+#endif
                     ?? throw new WorkflowException(
                         "A bundled prerequisite resource is missing.", file.ResourceName);
+#if NET
                 await using (var destination = new FileStream(
+#else
+                using (var destination = new FileStream(
+#endif
                     target,
                     FileMode.CreateNew,
                     FileAccess.Write,

@@ -56,7 +56,11 @@ internal sealed class StatusCard : RoundedPanel
 
     protected override void OnLayout(LayoutEventArgs levent)
     {
+#if NET
         int Scale(int logical) => Math.Max(1, (int)Math.Round(logical * DeviceDpi / 96D));
+#else
+        int Scale(int logical) => Math.Max(1, logical); // Mono lacks DeviceDpi: 96 DPI
+#endif
         base.OnLayout(levent);
         if (!_layoutReady) return;
         int left = Scale(20), badgeInset = Scale(16), topInset = Scale(14);

@@ -266,14 +266,14 @@ internal static class ProcessRunner
 
     public static string GetSystemCommandProcessorPath()
     {
-        string path = Path.Combine(
+        string path = Path.GetFullPath(Path.Combine( // full path: Mono resolves a relative program against its working directory
             Environment.GetFolderPath(Environment.SpecialFolder.Windows),
-            "System32", "cmd.exe");
+            "System32", "cmd.exe"));
         if (!File.Exists(path))
         {
             throw new WorkflowException(
                 "The trusted Windows command processor could not be found at its system path.",
-                logPath: path);
+                diagnostic: path);
         }
         return path;
     }
@@ -283,7 +283,7 @@ internal static class ProcessRunner
         return Path.GetDirectoryName(Path.GetFullPath(fileName))
             ?? throw new WorkflowException(
                 "Windows could not resolve a trusted child-process working directory.",
-                logPath: fileName);
+                diagnostic: fileName);
     }
 
     private static string QuoteForCommandPrompt(string value)

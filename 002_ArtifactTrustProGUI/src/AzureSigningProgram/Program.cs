@@ -76,7 +76,11 @@ internal static class Program
                 return 0;
             }
 
+#if NET
             Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+#else
+            // Application.SetHighDpiMode is not in Mono's Windows Forms (96 DPI there).
+#endif
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.SetUnhandledExceptionMode(

@@ -53,7 +53,11 @@ internal static class Theme
         button.UseVisualStyleBackColor = false;
     }
 
+#if NET
     internal static int Dp(Control control, int logical) => Math.Max(1, (int)Math.Round(logical * control.DeviceDpi / 96.0));
+#else
+    internal static int Dp(Control control, int logical) => Math.Max(1, logical); // Mono lacks DeviceDpi: 96 DPI
+#endif
 
     /// <summary>
     /// The height that presents a wrapped label without clipping its descenders or padding.
@@ -115,7 +119,9 @@ internal static class Theme
         button.TextChanged += Fit;
         button.FontChanged += Fit;
         button.HandleCreated += Fit;
+#if NET
         button.DpiChangedAfterParent += Fit;
+#endif
         Fit(null, null);
     }
 }

@@ -98,7 +98,11 @@ internal sealed partial class MainForm: Form
         {
             var snapshot = await Task.Run(async () =>
             {
+#if NET
                 await using var stream = new FileStream(selectedFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+#else
+                using var stream = new FileStream(selectedFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+#endif
                 var hash = Convert.ToHexString(SHA256.HashData(stream));
                 string status;
                 if (Path.GetExtension(selectedFile).Equals(".ps1", StringComparison.OrdinalIgnoreCase))
@@ -146,11 +150,8 @@ internal sealed partial class MainForm: Form
 
         await RunBusyAsync(async ct =>
         {
-            var result = await _workflow.SignFilesAsync(files, subscription, account, profile,
-                new Progress<WorkflowProgress>(ApplyProgress), ct);
-            _batchResult = result;
-            BindBatchResult(result);
-            ShowPage(6);
+            var scope = new BatchSigningScope { files = files, subscription = subscription, account = account, profile = profile, owner = this };
+            await scope.SignAsync(ct);
         }, "The files could not be signed");
 
         if (_batchResult is null && _pageIndex == 5) ShowPage(4);

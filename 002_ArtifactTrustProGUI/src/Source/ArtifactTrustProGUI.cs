@@ -182,7 +182,9 @@ internal sealed partial class MainForm:Form
   card.Controls.Add(layout);
   bool arranging=false;
   card.Layout += delegate { ArrangeSuccessCard(card); };
+#if NET
   card.DpiChangedAfterParent += delegate { ArrangeSuccessCard(card); };
+#endif
   foreach (Label label in new[] {_successHeadline,_successSubheadline,_successFile,_successPublisher,_successHash,_successTimestamp,_reportStatus}) label.TextChanged += delegate { ArrangeSuccessCard(card); };
   page.Controls.Add(card);
   return page;

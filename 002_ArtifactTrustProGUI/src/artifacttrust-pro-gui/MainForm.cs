@@ -115,7 +115,7 @@ internal sealed partial class MainForm : Form
         {
             if (owner._identity != null)
             {
-                await owner._workflow.SignOutAsync(clearToken: true, ct);
+                await owner._workflow.SignOutAsync(forgetRememberedDirectory: true, ct);
                 owner.ClearAzureAccountState();
             }
 

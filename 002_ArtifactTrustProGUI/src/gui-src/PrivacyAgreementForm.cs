@@ -329,11 +329,13 @@ internal sealed class PrivacyAgreementForm : Form
         MeasurePrivacyLayout();
     }
 
+#if NET
     protected override void OnDpiChanged(DpiChangedEventArgs e)
     {
         base.OnDpiChanged(e);
         MeasurePrivacyLayout();
     }
+#endif
 
     private void MeasurePrivacyLayout()
     {
@@ -633,7 +635,11 @@ internal sealed class PrivacyAgreementForm : Form
         var maxHeight = Math.Max(1, label.ClientSize.Height - padding.Vertical);
         var measured = System.Windows.Forms.TextRenderer.MeasureText(label.Text, label.Font, new Size(maxWidth, 4096), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         if (measured.Height > maxHeight + 3)
+#if NET
             throw new InvalidOperationException($"The {name} text is clipped. Needed={measured}; Available={label.ClientSize}; Dpi={label.DeviceDpi}; Font={label.Font.Name} {label.Font.SizeInPoints}pt; Parent={label.Parent?.ClientSize}.");
+#else
+            throw new InvalidOperationException($"The {name} text is clipped. Needed={measured}; Available={label.ClientSize}; Dpi=96; Font={label.Font.Name} {label.Font.SizeInPoints}pt; Parent={label.Parent?.ClientSize}.");
+#endif
     }
 
     private static void ValidateButtonText(Button button, string expectedText)

@@ -26,12 +26,15 @@ sealed partial class MainForm : Form {
      _identityDetails.Multiline=true;_identityDetails.ReadOnly=true;_identityDetails.BorderStyle=BorderStyle.None;_identityDetails.BackColor=Theme.GreenSoft;_identityDetails.Font=Theme.Font(8.5f);_identityDetails.ForeColor=Theme.Ink600;_identityDetails.ScrollBars=ScrollBars.Vertical;_identityDetails.AccessibleName="Microsoft sign-in details";
      _identityPanel.Controls.Add(_identityName);_identityPanel.Controls.Add(_identityDetails);
      card.Controls.AddRange(new Control[]{emblem,title,body,firstConnection,_signInButton,_signInSecondaryButton,_identityPanel});
-     card.Layout+=(_,_)=>ArrangeSignInCard();
-     card.DpiChangedAfterParent+=(_,_)=>ArrangeSignInCard();
-     _signInButton.SizeChanged+=(_,_)=>ArrangeSignInCard();
-     _signInSecondaryButton.VisibleChanged+=(_,_)=>ArrangeSignInCard();
-     _identityPanel.VisibleChanged+=(_,_)=>ArrangeSignInCard();
-     _identityName.TextChanged+=(_,_)=>ResizeDetailsToText();
+     var arrangement=new SignInCardArrangement{card=card,emblem=emblem,heading=title,security=body,noticeEyebrow=noticeEyebrow,noticeTitle=noticeTitle,noticeSteps=noticeSteps,noticeBody=noticeBody,firstConnection=firstConnection,owner=this};
+     card.Layout+=arrangement.ArrangeOnLayout;
+#if NET
+     card.DpiChangedAfterParent+=arrangement.ArrangeOnEvent1;
+#endif
+     _signInButton.SizeChanged+=arrangement.ArrangeOnEvent2;
+     _signInSecondaryButton.VisibleChanged+=arrangement.ArrangeOnEvent3;
+     _identityPanel.VisibleChanged+=arrangement.ArrangeOnEvent4;
+     _identityName.TextChanged+=arrangement.ArrangeOnEvent5;
      page.Controls.Add(card);page.Controls.Add(PageIntro("Step 2 of 5","Microsoft sign-in","Connect to the Azure tenant that owns the Artifact Signing account you want to use."));return page;}
     Panel BuildAzurePage(){var page=CreatePage();var card=new RoundedPanel{Dock=DockStyle.Top,Height=490,Padding=new Padding(30),BackColor=Theme.Surface};ConfigureSelector(_subscriptionBox,"Azure subscription");ConfigureSelector(_accountBox,"Artifact Signing account");ConfigureSelector(_profileBox,"Certificate profile");
     var fields=new TableLayoutPanel{Dock=DockStyle.Top,Height=236,ColumnCount=2,RowCount=4,Padding=new Padding(0),Margin=Padding.Empty};fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,166));fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));for(int i=0;i<4;i++)fields.RowStyles.Add(new RowStyle(SizeType.Absolute,58));AddField(fields,0,"Subscription",_subscriptionBox);AddField(fields,1,"Signing account",_accountBox);AddField(fields,2,"Certificate profile",_profileBox);
@@ -48,7 +51,9 @@ sealed partial class MainForm : Form {
     card.Layout+=(_,_)=>ArrangeAzureCard();
     _azureHint.TextChanged+=(_,_)=>ArrangeAzureCard();
     _manualResourceButton.SizeChanged+=(_,_)=>ArrangeAzureCard();
+#if NET
     card.DpiChangedAfterParent+=(_,_)=>ArrangeAzureCard();
+#endif
     page.Controls.Add(card);page.Controls.Add(PageIntro("Step 3 of 5","Choose your Azure certificate","Select from the signing resources Microsoft reports for this account. No account or role will be created automatically."));return page;}
     static void ConfigureSelector(ComboBox box,string accessibleName){box.Dock=DockStyle.Fill;box.DropDownStyle=ComboBoxStyle.DropDownList;box.Font=Theme.Font(9.5f);box.IntegralHeight=false;box.DropDownHeight=220;box.AccessibleName=accessibleName;}
     static void AddField(TableLayoutPanel table,int row,string label,Control value){table.Controls.Add(new Label{Text=label,Dock=DockStyle.Fill,TextAlign=ContentAlignment.MiddleLeft,Font=Theme.Font(9,FontStyle.Bold),ForeColor=Theme.Ink900},0,row);var holder=new Panel{Dock=DockStyle.Fill,Padding=new Padding(0,9,0,7),Margin=Padding.Empty};holder.Controls.Add(value);table.Controls.Add(holder,1,row);}

@@ -210,7 +210,7 @@ internal sealed partial class MainForm
                 _prerequisiteSummary.Text = $"Automatic readiness setup stopped: {SetupFailureDetail(error)}";
                 _prerequisiteSummary.ForeColor = Theme.Red;
             }
-        }, "Automatic readiness setup could not be completed", cancelable: false);
+        }, "Automatic readiness setup could not be completed");
         _preparingSystem = false;
         if (setupReady && !_setupRestartRequired && !_setupCanceled && !_setupFailed)
         {
@@ -262,7 +262,11 @@ internal sealed partial class MainForm
         _prerequisiteList.Controls.Clear();
         _statusCards.Clear();
         var top = 0;
+#if NET
         var spacing = Math.Max(10, (int)Math.Round(12 * DeviceDpi / 96.0));
+#else
+        var spacing = 12; // Mono lacks DeviceDpi: 96 DPI
+#endif
         foreach (var check in checks)
         {
             var card = new StatusCard(check)
@@ -323,7 +327,11 @@ internal sealed partial class MainForm
         PopulatePrerequisites(_prerequisites);
     }
 
+#if NET
     private void ShowRestartRequired(IReadOnlySet<string> restartComponents)
+#else
+    private void ShowRestartRequired(ISet<string> restartComponents)
+#endif
     {
         _setupRestartRequired = true;
         _prerequisites = _prerequisites.Select(item => restartComponents.Contains(item.Id)
@@ -364,8 +372,10 @@ internal sealed partial class MainForm
         AzureIdentity? restoredIdentity = null;
         await RunBusyAsync(async cancellationToken =>
         {
-            restoredIdentity = await _workflow.GetIdentityAsync(cancellationToken);
-        }, "Saved Microsoft sign-in could not be checked", cancelable: false);
+            var scope = new SignInRestoreScope { owner = this };
+            await scope.RestoreAsync(cancellationToken);
+            restoredIdentity = scope.restoredIdentity;
+        }, "Saved Microsoft sign-in could not be checked");
         if (restoredIdentity is null)
         {
             ClearAzureAccountState();
@@ -390,9 +400,9 @@ internal sealed partial class MainForm
         {
             await RunBusyAsync(async cancellationToken =>
             {
-                var identity = await _workflow.SignInAsync(cancellationToken);
-                BindIdentity(identity);
-                signInCompleted = true;
+                var scope = new SignInScope { owner = this };
+                await scope.SignInAsync(cancellationToken);
+                signInCompleted = scope.signInCompleted;
             }, "Microsoft sign-in could not be completed");
         }
         finally
@@ -501,23 +511,9 @@ internal sealed partial class MainForm
         var discoveryCompleted = false;
         await RunBusyAsync(async cancellationToken =>
         {
-            string preferredSubscriptionId;
-            if (!string.IsNullOrWhiteSpace(subscriptionId)) preferredSubscriptionId = subscriptionId;
-            else if (!string.IsNullOrWhiteSpace(_discoveredSubscriptionId)) preferredSubscriptionId = _discoveredSubscriptionId;
-            else preferredSubscriptionId = _identity.TenantId;
-            var discovered = await _workflow.DiscoverAzureAsync(preferredSubscriptionId, cancellationToken);
-            _azureResources = discovered;
-            _discoveredSubscriptionId = preferredSubscriptionId;
-            discoveryCompleted = true;
-            _subscriptionBox.DataSource = null;
-            _subscriptionBox.DataSource = discovered.Subscriptions;
-            _subscriptionBox.DisplayMember = nameof(AzureSubscription.Name);
-            if (!string.IsNullOrWhiteSpace(discovered.SelectedSubscriptionId) &&
-                discovered.Subscriptions.FirstOrDefault(item => item.Id == discovered.SelectedSubscriptionId) is { } selected)
-                _subscriptionBox.SelectedItem = selected;
-            else if (_subscriptionBox.SelectedItem is not AzureSubscription)
-                _subscriptionBox.SelectedItem = discovered.Subscriptions.FirstOrDefault();
-            _azureHint.Text = WithCertificateEmailNotice($"Found {discovered.Subscriptions.Count} subscriptions • {discovered.Accounts.Count} signing accounts in {discovered.Location}.");
+            var scope = new DiscoveryScope { owner = this, subscriptionId = subscriptionId };
+            await scope.DiscoverAsync(cancellationToken);
+            discoveryCompleted = scope.discoveryCompleted;
         }, "Azure signing resources could not be discovered");
         if (discoveryCompleted && string.IsNullOrWhiteSpace(subscriptionId) &&
             _subscriptionBox.SelectedItem is AzureSubscription selectedSubscription)
