@@ -1,8 +1,7 @@
 #!/usr/bin/env bash
-# Stand-in start script for 001 (WindowsSignToolInstaller) on Linux: lays out a fresh stand-in Windows root,
-# puts a cmd.exe stand-in on PATH under the exact file name 001 starts (C:\WINDOWS\System32\CMD.exe), puts the
-# winsdksetup.exe stand-in beside a copy of 001's build, runs 001, and waits for the SignTool stand-in it installs.
-# Builds nothing: run `dotnet build -c Release` at the repo root first. Root: ${STANDIN_ROOT:-/tmp/standin-001}.
+# Stand-in start for 001 on Linux: a fresh stand-in Windows root, a cmd.exe stand-in on PATH named as 001 starts it
+# (C:\WINDOWS\System32\CMD.exe), the winsdksetup.exe stand-in beside a copy of 001; runs 001 and waits for SignTool.
+# Builds nothing (run `dotnet build -c Release` at the repo root first). Root: ${STANDIN_ROOT:-/tmp/standin-001}.
 set -eu
 repo=$(cd "$(dirname "$0")/.." && pwd)
 host="$repo/stubs/StandInWindows/bin/Release/net48/StandInWindows.exe"

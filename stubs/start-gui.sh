@@ -1,9 +1,7 @@
 #!/usr/bin/env bash
-# Stand-in start script for 002 (ArtifactTrust Pro GUI, net48 build) on Linux under Mono: lays out a stand-in
-# Windows root if there is none (--fresh: always a new one; --unsupported-windows: a new one that Windows checks
-# refuse), puts an xdg-open stand-in (the desktop's document opener) on PATH, and runs the GUI in the root
-# (under xvfb-run -a when there is no display). Other arguments go to the GUI; its exit code is returned.
-# Builds nothing: run `dotnet build -c Release` at the repo root first. Root: ${STANDIN_ROOT:-/tmp/standin-gui}.
+# Stand-in start for 002 (net48 build, Mono): lays out a stand-in Windows root if there is none (--fresh: a new one;
+# --unsupported-windows: a new Server Core one), puts an xdg-open stand-in on PATH and runs the GUI in the root (under
+# xvfb-run -a without a display) with the other arguments; returns its exit code. Builds nothing. Root: ${STANDIN_ROOT:-/tmp/standin-gui}.
 set -eu
 repo=$(cd "$(dirname "$0")/.." && pwd)
 host="$repo/stubs/StandInWindows/bin/Release/net48/StandInWindows.exe"
@@ -28,13 +26,13 @@ fi
 mkdir -p "$R/bin"
 cat > "$R/bin/xdg-open" <<EOF
 #!/bin/sh
-# Stand-in for the desktop's document opener (Mono's shell execute hands documents to xdg-open): logs every
-# path to $R/Temp/opened-documents.log and shows a PDF as PNG pages when pdftoppm and display are present.
+# Stand-in for the desktop's document opener: logs each path to $R/Temp/opened-documents.log; shows a PDF's pages.
 echo "\$1" >> "$R/Temp/opened-documents.log"
 case "\$1" in
   *.pdf|*.PDF)
     if command -v pdftoppm >/dev/null && command -v display >/dev/null; then
-      page="$R/Temp/opened-\$\$"
+      page="$R/Temp/opened-documents/\$\$"
+      mkdir -p "$R/Temp/opened-documents"
       pdftoppm -png -r 72 "\$1" "\$page" && (display "\$page"*.png >/dev/null 2>&1 &)
     fi ;;
 esac

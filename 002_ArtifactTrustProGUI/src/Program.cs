@@ -44,7 +44,7 @@ internal static class OfflinePrerequisites
 {
     private const string CatalogResource = "IxnoVio.OfflinePayloads.catalog.json";
     private const string ResourcePrefix = "IxnoVio.OfflinePayloads.";
-    private static readonly string[] RequiredPackageIds =
+    internal static readonly string[] RequiredPackageIds =
     [
         "azure-cli",
         "dotnet8",

@@ -1,7 +1,9 @@
-// Stand-in for the Azure CLI (az.cmd) and the Artifact Signing extension: answers the commands the products run from
-// the stand-in Azure data $SystemRoot/azure-data.json; keeps the session in AZURE_CONFIG_DIR (azureProfile.json,
+// Stand-in for the Azure CLI (az.cmd) with the Artifact Signing extension: answers the commands the products run
+// from the stand-in Azure data $SystemRoot/azure-data.json; keeps the session in AZURE_CONFIG_DIR (azureProfile.json,
 // msal_token_cache.json) and extensions in AZURE_EXTENSION_DIR (<name>/<package>-<version>.dist-info/METADATA).
 using static CynoVan.StandInWindows.Json;
+using static CynoVan.StandInWindows.Program;
+using Pair = (System.Collections.Generic.Dictionary<string, object?> Subscription, System.Collections.Generic.Dictionary<string, object?> Account);
 
 namespace CynoVan.StandInWindows;
 
@@ -9,39 +11,22 @@ internal static class AzureCli
 {
     private const string AccountType = "Microsoft.CodeSigning/codeSigningAccounts";
 
-    internal static Dictionary<string, object?> Data => ParseFile(Path.Combine(Program.Root, "azure-data.json"));
+    private static JsonObject Data => ParseFile(Path.Combine(Root, "azure-data.json"));
 
-    internal static string ConfigDir => Program.Env("AZURE_CONFIG_DIR") ?? Path.Combine(Program.Env("HOME") ?? ".", ".azure");
+    private static string ConfigDir => Env("AZURE_CONFIG_DIR") ?? Path.Combine(Env("HOME") ?? ".", ".azure");
 
-    private static string ExtensionDir => Program.Env("AZURE_EXTENSION_DIR") ?? Path.Combine(ConfigDir, "cliextensions");
+    private static string ExtensionDir => Env("AZURE_EXTENSION_DIR") ?? Path.Combine(ConfigDir, "cliextensions");
 
     private static string ProfilePath => Path.Combine(ConfigDir, "azureProfile.json");
 
     private static string TokenCachePath => Path.Combine(ConfigDir, "msal_token_cache.json");
 
-    // The session's subscriptions, or null when nobody is signed in.
-    internal static List<Dictionary<string, object?>>? Session()
-    {
-        if (!File.Exists(ProfilePath) || !File.Exists(TokenCachePath)) return null;
-        var subscriptions = ParseFile(ProfilePath).A("subscriptions").ToList();
-        return subscriptions.Count > 0 ? subscriptions : null;
-    }
-
-    internal static string AccountId(Dictionary<string, object?> subscription, Dictionary<string, object?> account) =>
-        "/subscriptions/" + subscription.Str("id") + "/resourceGroups/" + account.Str("resourceGroup") +
-        "/providers/" + AccountType + "/" + account.Str("name");
-
-    internal static IEnumerable<(Dictionary<string, object?> Subscription, Dictionary<string, object?> Account)> Accounts() =>
-        Data.A("subscriptions").SelectMany(s => s.A("accounts").Select(a => (s, a)));
-
     internal static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
-    private static string? Opt(string[] args, string name)
-    {
-        int i = Array.FindIndex(args, a => a == name);
-        if (i >= 0) return i + 1 < args.Length ? args[i + 1] : "";
-        return args.FirstOrDefault(a => a.StartsWith(name + "="))?.Substring(name.Length + 1);
-    }
+    internal static string? Opt(string[] args, string name) =>
+        Array.FindIndex(args, a => Same(a, name)) is int i and >= 0 && i + 1 < args.Length ? args[i + 1] : null;
+
+    private static int Fail(int code, string message) => Program.Fail(code, "ERROR: " + message);
 
     private static int Print(object? value)
     {
@@ -49,51 +34,56 @@ internal static class AzureCli
         return 0;
     }
 
+    // The session's subscriptions, or null when nobody is signed in.
+    internal static List<JsonObject>? Session()
+    {
+        if (!File.Exists(ProfilePath) || !File.Exists(TokenCachePath)) return null;
+        var subscriptions = ParseFile(ProfilePath).A("subscriptions").ToList();
+        return subscriptions.Count > 0 ? subscriptions : null;
+    }
+
+    internal static IEnumerable<Pair> Accounts() =>
+        Data.A("subscriptions").SelectMany(s => s.A("accounts").Select(a => (s, a)));
+
+    private static string AccountId(Pair p) =>
+        "/subscriptions/" + p.Subscription.Str("id") + "/resourceGroups/" + p.Account.Str("resourceGroup") + "/providers/" + AccountType + "/" + p.Account.Str("name");
+
+    private static JsonObject AccountJson(Pair p) =>
+        Obj("id", AccountId(p), "name", p.Account.Str("name"), "resourceGroup", p.Account.Str("resourceGroup"), "location", p.Account.Str("location"), "type", AccountType);
+
     public static int Run(string[] args)
     {
         string command = string.Join(" ", args.TakeWhile(a => !a.StartsWith("-"))).ToLowerInvariant();
         switch (command)
         {
             case "version":
-                return Print(Obj("azure-cli", "2.67.0", "azure-cli-core", "2.67.0", "azure-cli-telemetry", "1.1.0",
-                    "extensions", Directory.Exists(ExtensionDir)
-                        ? Directory.GetDirectories(ExtensionDir).Select(d => Extension(Path.GetFileName(d))).Where(e => e != null)
-                            .ToDictionary(e => e!.Str("name")!, e => (object?)e!.Str("version"))
-                        : new Dictionary<string, object?>()));
+                return Print(Obj("azure-cli", "2.67.0", "azure-cli-core", "2.67.0", "extensions", Obj()));
             case "extension show":
-                string name = Opt(args, "--name") ?? Opt(args, "-n") ?? "";
-                return Extension(name) is { } extension
-                    ? Print(extension)
-                    : Program.Fail(1, "ERROR: The extension " + name + " is not installed.");
+                string name = Opt(args, "--name") ?? "";
+                return Extension(name) is { } extension ? Print(extension) : Fail(1, "The extension " + name + " is not installed.");
             case "extension add":
-                return AddExtension(Program.WinPath(Opt(args, "--source") ?? Opt(args, "-s") ?? ""));
+                return AddExtension(WinPath(Opt(args, "--source") ?? ""));
             case "login":
-                return Login(Opt(args, "--tenant") ?? Opt(args, "-t"));
+                return Login(Opt(args, "--tenant"));
             case "logout":
-                if (Session() == null) return Program.Fail(1, "ERROR: There are no active accounts.");
-                File.Delete(ProfilePath);
-                File.Delete(TokenCachePath);
-                return 0;
             case "account clear":
+                if (command == "logout" && Session() == null) return Fail(1, "There are no active accounts.");
                 File.Delete(ProfilePath);
                 File.Delete(TokenCachePath);
                 return 0;
         }
         if (command.StartsWith("artifact-signing") && Extension("artifact-signing") == null)
         {
-            return Program.Fail(2, "ERROR: 'artifact-signing' is misspelled or not recognized by the system.");
+            return Fail(2, "'artifact-signing' is misspelled or not recognized by the system.");
         }
         var session = Session();
-        if (session == null) return Program.Fail(1, "ERROR: Please run 'az login' to setup account.");
-        Dictionary<string, object?> current = session.FirstOrDefault(s => s.TryGetValue("isDefault", out var d) && d is true) ?? session[0];
+        if (session == null) return Fail(1, "Please run 'az login' to setup account.");
+        var current = session.FirstOrDefault(s => s.TryGetValue("isDefault", out object? d) && d is true) ?? session[0];
         string? subscriptionArg = Opt(args, "--subscription");
-        var subscription = subscriptionArg == null ? current
-            : session.FirstOrDefault(s => Same(s.Str("id"), subscriptionArg) || Same(s.Str("name"), subscriptionArg));
-        if (subscription == null)
-        {
-            return Program.Fail(1, "ERROR: Subscription '" + subscriptionArg + "' not found. Check the spelling and casing and try again.");
-        }
-        var accounts = Accounts().Where(p => Same(p.Subscription.Str("id"), subscription.Str("id"))).ToList();
+        var subscription = subscriptionArg == null ? current : session.FirstOrDefault(s => Same(s.Str("id"), subscriptionArg) || Same(s.Str("name"), subscriptionArg));
+        if (subscription == null) return Fail(1, "Subscription '" + subscriptionArg + "' not found.");
+        var signedIn = Accounts().Where(p => session.Any(s => Same(s.Str("id"), p.Subscription.Str("id")))).ToList();
+        var accounts = signedIn.Where(p => Same(p.Subscription.Str("id"), subscription.Str("id"))).ToList();
         switch (command)
         {
             case "account show":
@@ -101,57 +91,39 @@ internal static class AzureCli
             case "account list":
                 return Print(session);
             case "ad signed-in-user show":
-                var user = Data.O("user");
-                return Print(Obj("displayName", user.Str("displayName"), "id", user.Str("id"), "mail", user.Str("mail"),
-                    "userPrincipalName", user.Str("userPrincipalName")));
+                return Print(Data.O("user"));
             case "resource list":
-                return Print(!Same(Opt(args, "--resource-type"), AccountType) ? new List<object>() : accounts.Select(p => Obj(
-                    "id", AccountId(p.Subscription, p.Account), "name", p.Account.Str("name"), "resourceGroup", p.Account.Str("resourceGroup"),
-                    "location", p.Account.Str("location"), "type", AccountType)));
+                return Print(Same(Opt(args, "--resource-type"), AccountType) ? accounts.Select(AccountJson) : Enumerable.Empty<object>());
             case "resource show":
                 string id = Opt(args, "--ids") ?? "";
-                var found = Accounts().Where(p => session.Any(s => Same(s.Str("id"), p.Subscription.Str("id"))))
-                    .FirstOrDefault(p => Same(AccountId(p.Subscription, p.Account), id.TrimEnd('/')));
-                return found.Account == null
-                    ? Program.Fail(3, "ERROR: (ResourceNotFound) The Resource '" + id + "' was not found.")
-                    : Print(Obj("id", AccountId(found.Subscription, found.Account), "name", found.Account.Str("name"),
-                        "resourceGroup", found.Account.Str("resourceGroup"), "location", found.Account.Str("location"), "type", AccountType,
-                        "properties", Obj("accountUri", found.Account.Str("accountUri"), "provisioningState", "Succeeded")));
+                var found = signedIn.FirstOrDefault(p => Same(AccountId(p), id.TrimEnd('/')));
+                if (found.Account == null) return Fail(3, "(ResourceNotFound) The Resource '" + id + "' was not found.");
+                var shown = AccountJson(found);
+                shown["properties"] = Obj("accountUri", found.Account.Str("accountUri"), "provisioningState", "Succeeded");
+                return Print(shown);
             case "artifact-signing certificate-profile list":
-                var match = accounts.FirstOrDefault(p => Same(p.Account.Str("name"), Opt(args, "--account-name"))
-                    && Same(p.Account.Str("resourceGroup"), Opt(args, "--resource-group")));
-                return match.Account == null
-                    ? Program.Fail(3, "ERROR: (ResourceNotFound) The Resource '" + AccountType + "/" + Opt(args, "--account-name") +
-                        "' under resource group '" + Opt(args, "--resource-group") + "' was not found.")
-                    : Print(match.Account.A("profiles").Select(p => Obj(
-                        "id", AccountId(match.Subscription, match.Account) + "/certificateProfiles/" + p.Str("name"),
-                        "name", p.Str("name"), "profileType", p.Str("profileType"), "status", p.Str("status"),
-                        "certificates", new[] { Obj("subjectName", p.Str("subjectName")) })));
+                string? accountName = Opt(args, "--account-name"), group = Opt(args, "--resource-group");
+                var match = accounts.FirstOrDefault(p => Same(p.Account.Str("name"), accountName) && Same(p.Account.Str("resourceGroup"), group));
+                if (match.Account == null) return Fail(3, "(ResourceNotFound) The Resource '" + AccountType + "/" + accountName + "' was not found.");
+                return Print(match.Account.A("profiles").Select(p => Obj("id", AccountId(match) + "/certificateProfiles/" + p.Str("name"), "name", p.Str("name"),
+                    "profileType", p.Str("profileType"), "status", p.Str("status"), "certificates", new[] { Obj("subjectName", p.Str("subjectName")) })));
         }
-        string word = args.FirstOrDefault() ?? "";
-        return Program.Fail(2, "ERROR: '" + word + "' is misspelled or not recognized by the system.");
+        return Fail(2, "'" + args.FirstOrDefault() + "' is misspelled or not recognized by the system.");
     }
 
-    private static Dictionary<string, object?>? Extension(string name)
+    private static JsonObject? Extension(string name)
     {
         string folder = Path.Combine(ExtensionDir, name);
-        string? metadata = Directory.Exists(folder)
-            ? Directory.GetDirectories(folder, "*.dist-info").Select(d => Path.Combine(d, "METADATA")).FirstOrDefault(File.Exists)
-            : null;
-        if (metadata == null) return null;
-        string version = File.ReadAllLines(metadata).FirstOrDefault(l => l.StartsWith("Version: "))?.Substring(9) ?? "";
-        return Obj("name", name, "version", version, "extensionType", "whl", "path", folder);
+        string? distInfo = Directory.Exists(folder) ? Directory.GetDirectories(folder, "*-*.dist-info").FirstOrDefault() : null;
+        return distInfo == null ? null : Obj("name", name, "version", Path.GetFileNameWithoutExtension(distInfo).Split('-')[1]);
     }
 
+    // A wheel is named <package>-<version>-<tags>.whl; the extension is the package name with '-' for '_'.
     private static int AddExtension(string source)
     {
-        if (!File.Exists(source)) return Program.Fail(1, "ERROR: File " + source + " not found.");
-        // A wheel is named <package>-<version>-<tags>.whl; the extension is the package name with '-' for '_'.
+        if (!File.Exists(source)) return Fail(1, "File " + source + " not found.");
         string[] parts = Path.GetFileNameWithoutExtension(source).Split('-');
-        if (!source.EndsWith(".whl", StringComparison.OrdinalIgnoreCase) || parts.Length < 3)
-        {
-            return Program.Fail(1, "ERROR: " + source + " is not a valid extension wheel.");
-        }
+        if (!source.EndsWith(".whl", StringComparison.OrdinalIgnoreCase) || parts.Length < 3) return Fail(1, source + " is not a valid extension wheel.");
         string name = parts[0].Replace('_', '-');
         if (Extension(name) != null)
         {
@@ -166,26 +138,20 @@ internal static class AzureCli
     private static int Login(string? tenantArg)
     {
         var data = Data;
-        var tenant = data.O("tenant");
-        var user = data.O("user");
+        string? tenant = data.O("tenant").Str("id"), upn = data.O("user").Str("userPrincipalName");
         Console.Error.WriteLine("A web browser has been opened at https://login.microsoftonline.com/" + (tenantArg ?? "organizations") +
-            "/oauth2/v2.0/authorize. Please continue the login in the web browser. If no web browser is available or if the web browser" +
-            " fails to open, use device code flow with `az login --use-device-code`.");
-        Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(Program.Env("STANDIN_LOGIN_SECONDS"), out double s) ? s : 1));
-        if (tenantArg != null && !Same(tenantArg, tenant.Str("id")) && !Same(tenantArg, tenant.Str("defaultDomain")))
+            "/oauth2/v2.0/authorize. Please continue the login in the web browser.");
+        Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(Env("STANDIN_LOGIN_SECONDS"), out double s) ? s : 1));
+        if (tenantArg != null && !Same(tenantArg, tenant) && !Same(tenantArg, data.O("tenant").Str("defaultDomain")))
         {
-            return Program.Fail(1, "ERROR: AADSTS90002: Tenant '" + tenantArg + "' not found. Check to make sure you have the correct tenant ID" +
-                " and are signing into the correct cloud.");
+            return Fail(1, "AADSTS90002: Tenant '" + tenantArg + "' not found.");
         }
-        var subscriptions = data.A("subscriptions").Select((sub, i) => Obj(
-            "cloudName", "AzureCloud", "homeTenantId", tenant.Str("id"), "id", sub.Str("id"), "isDefault", i == 0,
-            "managedByTenants", new object[0], "name", sub.Str("name"), "state", sub.Str("state"), "tenantId", tenant.Str("id"),
-            "user", Obj("name", user.Str("userPrincipalName"), "type", "user"))).ToList();
+        var subscriptions = data.A("subscriptions").Select((sub, i) => Obj("cloudName", "AzureCloud", "homeTenantId", tenant, "id", sub.Str("id"),
+            "isDefault", i == 0, "managedByTenants", new object[0], "name", sub.Str("name"), "state", sub.Str("state"), "tenantId", tenant,
+            "user", Obj("name", upn, "type", "user"))).ToList();
         Directory.CreateDirectory(ConfigDir);
         File.WriteAllText(ProfilePath, Write(Obj("installationId", Guid.NewGuid().ToString(), "subscriptions", subscriptions)));
-        File.WriteAllText(TokenCachePath, Write(Obj("Account", Obj(user.Str("id") + "." + tenant.Str("id"), Obj(
-            "username", user.Str("userPrincipalName"), "realm", tenant.Str("id"), "environment", "login.microsoftonline.com")),
-            "RefreshToken", Obj("stand-in", Obj("secret", "stand-in-refresh-token-" + Guid.NewGuid().ToString("N"))))));
+        File.WriteAllText(TokenCachePath, Write(Obj("Account", Obj(upn, Obj("username", upn, "realm", tenant)))));
         return Print(subscriptions);
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Windows File Explorer (explorer.exe /select,"<path>"): a small window listing the file's folder
 // with that file selected. Kept in its own class so the other roles never load Windows Forms.
 using System.Windows.Forms;
+using static CynoVan.StandInWindows.Program;
 
 namespace CynoVan.StandInWindows;
 
@@ -10,9 +11,9 @@ internal static class ExplorerWindow
     {
         string text = string.Join(" ", args).Trim();
         bool select = text.StartsWith("/select,", StringComparison.OrdinalIgnoreCase);
-        string path = Path.GetFullPath(Program.WinPath((select ? text.Substring(8) : text).Trim().Trim('"')));
+        string path = Path.GetFullPath(WinPath((select ? text.Substring(8) : text).Trim().Trim('"')));
         string folder = select ? Path.GetDirectoryName(path)! : path;
-        if (!Directory.Exists(folder)) return Program.Fail(1, "explorer.exe (stand-in): no folder " + folder);
+        if (!Directory.Exists(folder)) return Fail(1, "explorer.exe (stand-in): no folder " + folder);
         var list = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false };
         list.Columns.Add("Name", 320);
         list.Columns.Add("Size", 120, HorizontalAlignment.Right);

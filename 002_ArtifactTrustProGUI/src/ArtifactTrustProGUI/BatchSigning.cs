@@ -66,7 +66,7 @@ internal static class BatchSigning
             summary.AppendLine()
                 .AppendLine($"{index + 1}. {file.FilePath}")
                 .AppendLine("   Status: " + status + (file.Status == BatchFileStatus.Failed ? " — " + file.Error : ""))
-                .AppendLine("   SHA-256: " + (file.Sha256 ?? "— (not signed)"));
+                .AppendLine("   SHA-256: " + (file.Sha256 ?? "—"));
         }
         progress.Report(new WorkflowProgress(
             100, allSucceeded ? "Batch signing complete" : "Batch signing stopped", headline, IsImportant: true));

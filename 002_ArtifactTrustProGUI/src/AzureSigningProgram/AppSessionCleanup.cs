@@ -8,14 +8,11 @@ namespace CynoVan.AzureSigningProgram;
 /// </summary>
 internal static class AppSessionCleanup
 {
-    // The same name Program creates while it runs in --uninstall-cleanup mode.
-    private const string UninstallMutexName = "Global\\CynoVan-Azure-Signing-Program-Uninstall-5F16685C";
-
     public static bool IsUninstallInProgress()
     {
         try
         {
-            if (!Mutex.TryOpenExisting(UninstallMutexName, out Mutex? mutex))
+            if (!Mutex.TryOpenExisting(Program.UninstallMutexName, out Mutex? mutex))
             {
                 return false;
             }

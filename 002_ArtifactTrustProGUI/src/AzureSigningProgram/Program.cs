@@ -8,7 +8,7 @@ internal static class Program
 {
     private const string ProductName = "CynoVan ArtifactTrust Pro GUI";
     private const string InstanceMutexName = "Global\\CynoVan-Azure-Signing-Program-5F16685C";
-    private const string UninstallMutexName = "Global\\CynoVan-Azure-Signing-Program-Uninstall-5F16685C";
+    internal const string UninstallMutexName = "Global\\CynoVan-Azure-Signing-Program-Uninstall-5F16685C";
     private static bool _startupProbe;
     private static bool _fatalUiException;
 

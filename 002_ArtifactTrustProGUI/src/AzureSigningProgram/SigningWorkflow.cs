@@ -17,21 +17,16 @@ namespace CynoVan.AzureSigningProgram;
 /// </summary>
 internal sealed class SigningWorkflow : ISigningWorkflow
 {
-    // Check id, name and description as MainForm.CreateCheckingPrerequisites shows them, in its order,
-    // and the offline payloads that install each one (in install order).
-    private static readonly (string Id, string Name, string Description, string[] Payloads)[] Prerequisites =
-    [
-        ("windows", "Supported 64-bit Windows", "Windows 10/11 or Windows Server 2016+ Desktop Experience with x64 support.", []),
-        ("azure-cli", "Microsoft Azure CLI", "Opens Microsoft's sign-in and discovers your subscriptions.", ["azure-cli"]),
-        ("dotnet8", ".NET 8 x64 Runtime", "Required by the Microsoft Artifact Signing client library.", ["dotnet8"]),
-        ("vcredist", "Microsoft Visual C++ x64 Runtime", "Native runtime required by Microsoft's signing components.", ["vcredist"]),
-        ("artifact-tools", "Microsoft Artifact Signing Client Tools", "Microsoft SignTool and the matching x64 Artifact Signing library.", ["windows-sdk", "artifact-tools"]),
-        ("artifact-extension", "Azure Artifact Signing extension", "Discovers exact certificate-profile names from Azure.", ["artifact-extension"])
-    ];
-
-    // OfflinePrerequisites.RequiredPackageIds, in the same order.
-    private static readonly string[] PayloadIds =
-        ["azure-cli", "dotnet8", "vcredist", "artifact-tools", "windows-sdk", "artifact-extension"];
+    // The offline payloads that install each check of MainForm.CreateCheckingPrerequisites, in install order.
+    private static readonly Dictionary<string, string[]> PayloadsByPrerequisite = new()
+    {
+        ["windows"] = [],
+        ["azure-cli"] = ["azure-cli"],
+        ["dotnet8"] = ["dotnet8"],
+        ["vcredist"] = ["vcredist"],
+        ["artifact-tools"] = ["windows-sdk", "artifact-tools"],
+        ["artifact-extension"] = ["artifact-extension"]
+    };
 
     private const string EndpointDomain = ".codesigning.azure.net";
     private readonly bool _startupProbe;
@@ -80,10 +75,9 @@ internal sealed class SigningWorkflow : ISigningWorkflow
             }
         }
 
-        Require(Prerequisites.Select(item => item.Id).SequenceEqual(
-            ["windows", "azure-cli", "dotnet8", "vcredist", "artifact-tools", "artifact-extension"]), "prerequisite order");
-        Require(Prerequisites.SelectMany(item => item.Payloads).OrderBy(id => id, StringComparer.Ordinal)
-            .SequenceEqual(PayloadIds.OrderBy(id => id, StringComparer.Ordinal)), "every payload installs exactly one prerequisite");
+        Require(MainForm.CreateCheckingPrerequisites().All(item => PayloadsByPrerequisite.ContainsKey(item.Id)), "every prerequisite has its payloads");
+        Require(PayloadsByPrerequisite.Values.SelectMany(payloads => payloads).OrderBy(id => id, StringComparer.Ordinal)
+            .SequenceEqual(OfflinePrerequisites.RequiredPackageIds.OrderBy(id => id, StringComparer.Ordinal)), "every payload installs exactly one prerequisite");
         Require(ClassifyInstallerExit(0) == CheckState.Ready &&
             ClassifyInstallerExit(3010) == CheckState.RestartRequired &&
             ClassifyInstallerExit(1641) == CheckState.RestartRequired &&
@@ -103,9 +97,9 @@ internal sealed class SigningWorkflow : ISigningWorkflow
     public async Task<IReadOnlyList<PrerequisiteCheck>> CheckPrerequisitesAsync(CancellationToken cancellationToken)
     {
         List<PrerequisiteCheck> checks = new();
-        foreach (var item in Prerequisites)
+        foreach (var item in MainForm.CreateCheckingPrerequisites())
         {
-            checks.Add(await CheckAsync(item.Id, cancellationToken));
+            checks.Add(await CheckAsync(item, cancellationToken));
         }
         return checks;
     }
@@ -116,8 +110,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         CancellationToken cancellationToken)
     {
         EnsureNotProbe("install components");
-        var definition = Prerequisites.SingleOrDefault(item => item.Id == prerequisite.Id);
-        if (definition.Payloads is not { Length: > 0 })
+        if (!PayloadsByPrerequisite.TryGetValue(prerequisite.Id, out string[]? payloads) || payloads.Length == 0)
         {
             throw new WorkflowException(prerequisite.Name + " cannot be installed automatically.", prerequisite.Id);
         }
@@ -126,14 +119,14 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         string folder = CreateWorkFolder("Setup");
         try
         {
-            for (int index = 0; index < definition.Payloads.Length; index++)
+            for (int index = 0; index < payloads.Length; index++)
             {
-                string packageId = definition.Payloads[index];
-                string part = definition.Payloads.Length > 1 ? $" (part {index + 1} of {definition.Payloads.Length})" : "";
-                progress.Report(new WorkflowProgress(5, "Preparing " + definition.Name, "Verifying the bundled installer" + part + "…"));
+                string packageId = payloads[index];
+                string part = payloads.Length > 1 ? $" (part {index + 1} of {payloads.Length})" : "";
+                progress.Report(new WorkflowProgress(5, "Preparing " + prerequisite.Name, "Verifying the bundled installer" + part + "…"));
                 using ExtractedOfflinePackage package = await OfflinePrerequisites.ExtractAsync(
                     packageId, Path.Combine(folder, packageId), progress, cancellationToken);
-                progress.Report(new WorkflowProgress(50, "Installing " + definition.Name, "Installing silently" + part + "…", IsImportant: true));
+                progress.Report(new WorkflowProgress(50, "Installing " + prerequisite.Name, "Installing silently" + part + "…", IsImportant: true));
                 int exitCode = await RunInstallerAsync(packageId, package.EntryPoint, cancellationToken);
                 switch (ClassifyInstallerExit(exitCode))
                 {
@@ -142,7 +135,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
                         break;
                     case CheckState.Failed:
                         throw new WorkflowException(
-                            $"The {definition.Name} installer stopped with exit code {exitCode}.", $"{packageId}: exit code {exitCode}");
+                            $"The {prerequisite.Name} installer stopped with exit code {exitCode}.", $"{packageId}: exit code {exitCode}");
                 }
             }
         }
@@ -151,8 +144,8 @@ internal sealed class SigningWorkflow : ISigningWorkflow
             DeleteWorkFolder(folder);
         }
 
-        progress.Report(new WorkflowProgress(90, "Checking " + definition.Name, "Confirming the installation…"));
-        PrerequisiteCheck check = await CheckAsync(definition.Id, cancellationToken);
+        progress.Report(new WorkflowProgress(90, "Checking " + prerequisite.Name, "Confirming the installation…"));
+        PrerequisiteCheck check = await CheckAsync(prerequisite, cancellationToken);
         return restartRequired
             ? check with { State = CheckState.RestartRequired, RestartRequired = true, Detail = "Installed • restart Windows to finish setup." }
             : check;
@@ -194,6 +187,10 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         });
         if (result.ExitCode != 0)
         {
+            if (tenant is not null)
+            {
+                File.Delete(RememberedDirectoryFile); // The next sign-in may then choose any directory.
+            }
             throw new WorkflowException("Microsoft sign-in did not complete.", result.CombinedOutput);
         }
 
@@ -281,7 +278,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         // Single quotes only: the script travels as one command-line argument.
         const string script =
             "$ErrorActionPreference='Stop';" +
-            "[Console]::OutputEncoding=[Text.UTF8Encoding]::new($false);" +
+            "try{[Console]::OutputEncoding=[Text.UTF8Encoding]::new($false)}catch{};" +
             "$d={param($c) if($c){([DateTimeOffset]$c).ToString('o')}else{''}};" +
             "Get-AuthenticodeSignature -LiteralPath $env:ZENRITRO_AUTHENTICODE_PATH|Select-Object " +
             "@{n='Status';e={[string]$_.Status}},@{n='StatusMessage';e={[string]$_.StatusMessage}}," +
@@ -453,7 +450,14 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         {
             throw new WorkflowException("The signing report no longer exists.", reportPath);
         }
+#if NET
         using Process? process = Process.Start(new ProcessStartInfo(reportPath) { UseShellExecute = true });
+#else
+        // Mono cannot hand a document to the desktop through shell execute; on Linux its opener is xdg-open.
+        using Process? process = Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open") { ArgumentList = { reportPath } }
+            : new ProcessStartInfo(reportPath) { UseShellExecute = true });
+#endif
         return Task.CompletedTask;
     }
 
@@ -483,12 +487,16 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         return region.Length > 0 && region.All(char.IsLetterOrDigit) ? region : null;
     }
 
-    private async Task<PrerequisiteCheck> CheckAsync(string id, CancellationToken cancellationToken)
+    private async Task<PrerequisiteCheck> CheckAsync(PrerequisiteCheck definition, CancellationToken cancellationToken)
     {
-        var definition = Prerequisites.Single(item => item.Id == id);
-        PrerequisiteCheck Result(CheckState state, string detail) => new(
-            definition.Id, definition.Name, definition.Description, state, detail,
-            definition.Payloads.Length > 0 && state != CheckState.Ready, false);
+        string id = definition.Id;
+        PrerequisiteCheck Result(CheckState state, string detail) => definition with
+        {
+            State = state,
+            Detail = detail,
+            CanInstall = PayloadsByPrerequisite[id].Length > 0 && state != CheckState.Ready,
+            RestartRequired = false
+        };
         const string missing = "Not installed • will be installed from the verified bundled installer.";
         try
         {
@@ -544,7 +552,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
                         ? Result(CheckState.Ready, "SignTool " + Path.GetFileName(Path.GetDirectoryName(Path.GetDirectoryName(signTool))) + " and the x64 Artifact Signing library")
                         : Result(CheckState.Missing, (signTool is null ? "SignTool" : "The Artifact Signing library") + " is not installed • will be installed from the verified bundled installers.");
                 }
-                default:
+                default: // "artifact-extension"
                 {
                     if (FindAzureCli() is null)
                     {
@@ -582,7 +590,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
         }
     }
 
-    private async Task<AzureIdentity?> ReadIdentityAsync(CancellationToken cancellationToken)
+    private static async Task<AzureIdentity?> ReadIdentityAsync(CancellationToken cancellationToken)
     {
         ProcessResult account = await RunAzAsync(["account", "show", "-o", "json"], cancellationToken);
         if (account.ExitCode != 0)

@@ -233,7 +233,7 @@ internal sealed partial class MainForm
         _prerequisiteSummary.ForeColor = Theme.Blue500;
     }
 
-    private static IReadOnlyList<PrerequisiteCheck> CreateCheckingPrerequisites()
+    internal static IReadOnlyList<PrerequisiteCheck> CreateCheckingPrerequisites()
     {
         return
         [
