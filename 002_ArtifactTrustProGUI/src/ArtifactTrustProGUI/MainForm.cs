@@ -23,7 +23,7 @@ internal sealed partial class MainForm : Form
     private readonly Label _connectedAccountName = new();
     private readonly Label _connectedAccountDetail = new();
     private readonly Button _globalSignOutButton = new() { Text = "Sign out of this program" };
-    private readonly LinkLabel _privacyLink = new() { Text = "Privacy agreement and installed components" };
+    private readonly LinkLabel _privacyLink = new() { Text = "Privacy agreement" };
 
     private readonly Panel _prerequisiteList = new();
     private readonly Label _prerequisiteSummary = new();
