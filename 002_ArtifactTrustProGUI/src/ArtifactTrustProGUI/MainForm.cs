@@ -229,8 +229,7 @@ internal sealed partial class MainForm : Form
         _connectedAccountPanel.Controls.Add(accountCaption);
 
         _privacyLink.Dock = DockStyle.Bottom;
-        _privacyLink.Height = 42;
-        _privacyLink.TextAlign = ContentAlignment.MiddleLeft;
+        _privacyLink.Height = 30; // top-aligned: Mono draws a LinkLabel's text off its row with other alignments
         _privacyLink.Font = Theme.Font(8.5F);
         _privacyLink.LinkColor = Theme.Cyan400;
         _privacyLink.ActiveLinkColor = Color.White;
@@ -238,8 +237,8 @@ internal sealed partial class MainForm : Form
         _privacyLink.UseMnemonic = false;
 
         sidebar.Controls.Add(steps);
-        sidebar.Controls.Add(_connectedAccountPanel);
         sidebar.Controls.Add(_privacyLink);
+        sidebar.Controls.Add(_connectedAccountPanel);
         sidebar.Controls.Add(brand);
         return sidebar;
     }
