@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace CynoVan.AzureSigningProgram;
 
 internal sealed partial class MainForm : Form
@@ -95,7 +93,7 @@ internal sealed partial class MainForm : Form
     {
         _workflow = workflow;
         _startupProbe = startupProbe;
-        _signingSeal = LoadSigningSeal();
+        _signingSeal = PrivacyAgreementForm.LoadEmbeddedImage("signing-seal.png");
         Text = "CynoVan ArtifactTrust Pro GUI";
         Icon = TryLoadIcon();
         StartPosition = FormStartPosition.CenterScreen;
@@ -472,21 +470,6 @@ internal sealed partial class MainForm : Form
             };
         }
         _successArrangement.Arrange();
-    }
-
-    private static Image? LoadSigningSeal()
-    {
-        try
-        {
-            var assembly = Assembly.GetExecutingAssembly();
-            var resource = assembly.GetManifestResourceNames().FirstOrDefault(name => name.EndsWith("signing-seal.png", StringComparison.OrdinalIgnoreCase));
-            if (resource is null) return null;
-            using var stream = assembly.GetManifestResourceStream(resource);
-            if (stream is null) return null;
-            using var image = Image.FromStream(stream);
-            return new Bitmap(image);
-        }
-        catch { return null; }
     }
 
     private sealed partial class ag

@@ -651,7 +651,7 @@ internal sealed class PrivacyAgreementForm : Form
             throw new InvalidOperationException($"The '{expectedText}' button text is clipped. Needed={measured}; Available={button.ClientSize}.");
     }
 
-    private static Image? LoadEmbeddedImage(string fileName)
+    internal static Image? LoadEmbeddedImage(string fileName)
     {
         try
         {
