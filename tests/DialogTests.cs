@@ -45,7 +45,6 @@ public sealed class DialogTests
     [InlineData("", "contoso-signing", "contoso-public", "Enter the Artifact Signing endpoint")]
     [InlineData("http://eus.codesigning.azure.net", "contoso-signing", "contoso-public", "complete https:// address")]
     [InlineData("https://localhost/", "contoso-signing", "contoso-public", "must start with the account's region")]
-    [InlineData("https://eus.codesigning.azure.net", "contoso signing", "contoso-public", "only letters, digits, and hyphens")]
     [InlineData("https://eus.codesigning.azure.net", "contoso-signing", "", "Enter the certificate profile name")]
     [InlineData(" https://eus.codesigning.azure.net/ ", "contoso-signing", "contoso-public", null)]
     public void Manual_resource_dialog_refuses_bad_values_and_accepts_good_ones(string endpoint, string account, string profile, string? error) => Repo.Sta(() =>

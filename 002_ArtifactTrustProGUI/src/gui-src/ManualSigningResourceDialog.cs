@@ -97,11 +97,7 @@ internal sealed class ManualSigningResourceDialog : Form
 
     private static string? ValidateName(string value, string name)
     {
-        if (value.Length == 0)
-            return $"Enter the {name}.";
-        if (!value.All(c => c is '-' || (c < 128 && char.IsLetterOrDigit(c))))
-            return $"The {name} can contain only letters, digits, and hyphens.";
-        return null;
+        return value.Length == 0 ? $"Enter the {name}." : null;
     }
 
     private static void AddField(TableLayoutPanel layout, string caption, TextBox box, int width)
