@@ -80,7 +80,7 @@ internal static class AzureCli
         if (session == null) return Fail(1, "Please run 'az login' to setup account.");
         var current = session.FirstOrDefault(s => s.TryGetValue("isDefault", out object? d) && d is true) ?? session[0];
         string? subscriptionArg = Opt(args, "--subscription");
-        var subscription = subscriptionArg == null ? current : session.FirstOrDefault(s => Same(s.Str("id"), subscriptionArg) || Same(s.Str("name"), subscriptionArg));
+        var subscription = subscriptionArg == null ? current : session.FirstOrDefault(s => Same(s.Str("id"), subscriptionArg));
         if (subscription == null) return Fail(1, "Subscription '" + subscriptionArg + "' not found.");
         var signedIn = Accounts().Where(p => session.Any(s => Same(s.Str("id"), p.Subscription.Str("id")))).ToList();
         var accounts = signedIn.Where(p => Same(p.Subscription.Str("id"), subscription.Str("id"))).ToList();
@@ -142,12 +142,12 @@ internal static class AzureCli
         Console.Error.WriteLine("A web browser has been opened at https://login.microsoftonline.com/" + (tenantArg ?? "organizations") +
             "/oauth2/v2.0/authorize. Please continue the login in the web browser.");
         Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(Env("STANDIN_LOGIN_SECONDS"), out double s) ? s : 1));
-        if (tenantArg != null && !Same(tenantArg, tenant) && !Same(tenantArg, data.O("tenant").Str("defaultDomain")))
+        if (tenantArg != null && !Same(tenantArg, tenant))
         {
             return Fail(1, "AADSTS90002: Tenant '" + tenantArg + "' not found.");
         }
-        var subscriptions = data.A("subscriptions").Select((sub, i) => Obj("cloudName", "AzureCloud", "homeTenantId", tenant, "id", sub.Str("id"),
-            "isDefault", i == 0, "managedByTenants", new object[0], "name", sub.Str("name"), "state", sub.Str("state"), "tenantId", tenant,
+        var subscriptions = data.A("subscriptions").Select((sub, i) => Obj("id", sub.Str("id"),
+            "isDefault", i == 0, "name", sub.Str("name"), "state", sub.Str("state"), "tenantId", tenant,
             "user", Obj("name", upn, "type", "user"))).ToList();
         Directory.CreateDirectory(ConfigDir);
         File.WriteAllText(ProfilePath, Write(Obj("installationId", Guid.NewGuid().ToString(), "subscriptions", subscriptions)));
