@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Text;
 
 namespace CynoVan.AzureSigningProgram.Tests;
@@ -33,6 +34,45 @@ public sealed class SigningTests(StandInRoot root)
         await Assert.ThrowsAsync<WorkflowException>(() => new SigningWorkflow(false).SignAsync(request, new Log(), Repo.Ct()));
         Assert.Equal(signed, File.ReadAllBytes(file));
         Assert.Equal(beside, Directory.GetFiles(Path.GetDirectoryName(file)!));
+    }
+
+    [Fact]
+    public async Task Choosing_a_file_on_page_4_shows_its_size_sha256_and_signature_state()
+    {
+        string file = root.NewFile("review.ps1");
+        string[] Expected(string state) => [Path.GetFileName(file), new FileInfo(file).Length + " bytes", Repo.Sha(file), state];
+        Assert.Equal(Expected("Not signed"), ChooseOnPage4(file));
+
+        await root.SignedInAsync();
+        await new SigningWorkflow(false).SignAsync(await root.RequestAsync(file, activeProfile: true, pdf: false), new Log(), Repo.Ct());
+        Assert.Equal(Expected("Existing script signature: Valid"), ChooseOnPage4(file));
+    }
+
+    /// <summary>Page 4 of a new main window: "Choose files…" with <paramref name="file"/> already listed, the dialog closed with OK.</summary>
+    private static string[] ChooseOnPage4(string file)
+    {
+        string[] shown = [];
+        Repo.Sta(() =>
+        {
+            using SigningWorkflow workflow = new(true);
+            using MainForm form = new(workflow, startupProbe: true);
+            Label Field(string name) => (Label)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            form.Show();
+            typeof(MainForm).GetField("_selectedFile", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, file);
+            typeof(MainForm).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [4]);
+            using System.Windows.Forms.Timer timer = new() { Interval = 100 };
+            timer.Tick += (_, _) =>
+            {
+                foreach (var dialog in Application.OpenForms.OfType<FileSelectionDialog>().ToArray())
+                    Repo.Find<Button>(dialog, b => b.Name == "ok").PerformClick();
+            };
+            timer.Start();
+            Repo.Find<Button>(form, b => b.Text == "Choose files…").PerformClick();
+            timer.Stop();
+            Assert.True(Repo.WaitFor(() => { Application.DoEvents(); return Field("_signatureState").Text != "Inspecting…"; }, 60));
+            shown = new[] { "_fileName", "_fileSize", "_fileHash", "_signatureState" }.Select(name => Field(name).Text).ToArray();
+        });
+        return shown;
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.ExceptionServices;
@@ -161,15 +162,25 @@ internal static class Repo
         return true;
     }
 
-    /// <summary>Runs a Windows Forms body on its own STA thread.</summary>
+    /// <summary>Runs a Windows Forms body on the tests' one STA thread: Mono posts every UI continuation to the first UI thread.</summary>
     public static void Sta(Action body)
     {
         Exception? error = null;
-        Thread thread = new(() => { try { body(); } catch (Exception e) { error = e; } }) { IsBackground = true };
+        ManualResetEventSlim done = new();
+        UiThread.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "The UI thread did not finish (a modal window?).");
+        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        BlockingCollection<Action> bodies = new();
+        Thread thread = new(() => { foreach (var body in bodies.GetConsumingEnumerable()) body(); }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "The UI thread did not finish (a modal window?).");
-        if (error is not null) ExceptionDispatchInfo.Capture(error).Throw();
+        return bodies;
     }
 
     public static T Find<T>(Control root, Func<T, bool>? match = null) where T : Control =>
