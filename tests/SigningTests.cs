@@ -56,10 +56,11 @@ public sealed class SigningTests(StandInRoot root)
         {
             using SigningWorkflow workflow = new(true);
             using MainForm form = new(workflow, startupProbe: true);
-            Label Field(string name) => (Label)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            Label Field(string name) => (Label)typeof(MainForm).GetField(name, Private)!.GetValue(form)!;
             form.Show();
-            typeof(MainForm).GetField("_selectedFile", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(form, file);
-            typeof(MainForm).GetMethod("ShowPage", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, [4]);
+            typeof(MainForm).GetField("_selectedFile", Private)!.SetValue(form, file);
+            typeof(MainForm).GetMethod("ShowPage", Private)!.Invoke(form, [4]);
             using System.Windows.Forms.Timer timer = new() { Interval = 100 };
             timer.Tick += (_, _) =>
             {
