@@ -134,13 +134,19 @@ internal static class ProcessRunner
     {
         string processFileName = fileName;
         string[] actualArguments = arguments.ToArray();
+        string commandLine = "";
         if (processFileName.EndsWith(".cmd", StringComparison.OrdinalIgnoreCase) ||
             processFileName.EndsWith(".bat", StringComparison.OrdinalIgnoreCase))
         {
             string command = "call " + QuoteForCommandPrompt(fileName) + " " +
                 string.Join(" ", actualArguments.Select(QuoteForCommandPrompt));
             processFileName = GetSystemCommandProcessorPath();
+#if NET
+            commandLine = "/d /s /c \"" + command + "\""; // cmd.exe reads its command line as written: no backslash escaping
+            actualArguments = [];
+#else // Mono splits a command line like a POSIX shell: cmd.exe gets this list
             actualArguments = new[] { "/d", "/s", "/c", command };
+#endif
         }
 
         using Process process = new()
@@ -148,6 +154,7 @@ internal static class ProcessRunner
             StartInfo = new ProcessStartInfo
             {
                 FileName = processFileName,
+                Arguments = commandLine,
                 WorkingDirectory = GetTrustedWorkingDirectory(processFileName),
                 UseShellExecute = false,
                 CreateNoWindow = true,

@@ -532,7 +532,7 @@ internal sealed class SigningWorkflow : ISigningWorkflow
                     string shared = Path.Combine(
                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet", "shared", "Microsoft.NETCore.App");
                     string? runtime = Directory.Exists(shared)
-                        ? Directory.EnumerateDirectories(shared, "8.*").Select(Path.GetFileName).OrderBy(item => item).LastOrDefault()
+                        ? Directory.EnumerateDirectories(shared, "8.*").Select(Path.GetFileName).OrderBy(item => Version.TryParse(item, out Version? version) ? version : null).LastOrDefault()
                         : null;
                     return runtime is null ? Result(CheckState.Missing, missing) : Result(CheckState.Ready, ".NET runtime " + runtime);
                 }

@@ -193,6 +193,7 @@ internal sealed partial class MainForm: Form
             "Confirm signing", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
             return;
 
+        _result = null;
         _batchResult = null;
         _signingIntroText.Text = "Keep this window open while Microsoft signs the file, validates its timestamp, and generates your report.";
         ShowPage(5);

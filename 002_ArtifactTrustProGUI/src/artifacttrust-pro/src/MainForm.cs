@@ -260,6 +260,7 @@ internal sealed partial class MainForm
         _prerequisiteList.SuspendLayout();
         _prerequisiteList.AutoScrollPosition = Point.Empty;
         _prerequisiteList.Controls.Clear();
+        foreach (var oldCard in _statusCards.Values) oldCard.Dispose();
         _statusCards.Clear();
         var top = 0;
 #if NET
