@@ -29,12 +29,12 @@ sealed partial class MainForm : Form {
      var arrangement=new SignInCardArrangement{card=card,emblem=emblem,heading=title,security=body,noticeEyebrow=noticeEyebrow,noticeTitle=noticeTitle,noticeSteps=noticeSteps,noticeBody=noticeBody,firstConnection=firstConnection,owner=this};
      card.Layout+=arrangement.ArrangeOnLayout;
 #if NET
-     card.DpiChangedAfterParent+=arrangement.ArrangeOnEvent1;
+     card.DpiChangedAfterParent+=arrangement.ArrangeOnChange;
 #endif
-     _signInButton.SizeChanged+=arrangement.ArrangeOnEvent2;
-     _signInSecondaryButton.VisibleChanged+=arrangement.ArrangeOnEvent3;
-     _identityPanel.VisibleChanged+=arrangement.ArrangeOnEvent4;
-     _identityName.TextChanged+=arrangement.ArrangeOnEvent5;
+     _signInButton.SizeChanged+=arrangement.ArrangeOnChange;
+     _signInSecondaryButton.VisibleChanged+=arrangement.ArrangeOnChange;
+     _identityPanel.VisibleChanged+=arrangement.ArrangeOnChange;
+     _identityName.TextChanged+=arrangement.ArrangeOnChange;
      page.Controls.Add(card);page.Controls.Add(PageIntro("Step 2 of 5","Microsoft sign-in","Connect to the Azure tenant that owns the Artifact Signing account you want to use."));return page;}
     Panel BuildAzurePage(){var page=CreatePage();var card=new RoundedPanel{Dock=DockStyle.Top,Height=490,Padding=new Padding(30),BackColor=Theme.Surface};ConfigureSelector(_subscriptionBox,"Azure subscription");ConfigureSelector(_accountBox,"Artifact Signing account");ConfigureSelector(_profileBox,"Certificate profile");
     var fields=new TableLayoutPanel{Dock=DockStyle.Top,Height=236,ColumnCount=2,RowCount=4,Padding=new Padding(0),Margin=Padding.Empty};fields.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute,166));fields.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100));for(int i=0;i<4;i++)fields.RowStyles.Add(new RowStyle(SizeType.Absolute,58));AddField(fields,0,"Subscription",_subscriptionBox);AddField(fields,1,"Signing account",_accountBox);AddField(fields,2,"Certificate profile",_profileBox);

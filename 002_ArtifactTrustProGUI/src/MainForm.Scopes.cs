@@ -2,7 +2,7 @@ namespace CynoVan.AzureSigningProgram;
 
 internal sealed partial class MainForm : Form
 {
-    private sealed partial class ag
+    private sealed partial class SuccessCardArrangement
     {
         internal void Arrange()
         {
@@ -16,15 +16,15 @@ internal sealed partial class MainForm : Form
             {
                 int width = Math.Max(1, card.ClientSize.Width - card.Padding.Horizontal);
                 int titleWidth = Math.Max(1, width - Theme.Dp(card, 78) - headerText.Padding.Horizontal);
-                int titleH = Math.Max(Theme.Dp(card, 44), Theme.LabelHeight(og._successHeadline, titleWidth));
-                int subtitleH = Theme.LabelHeight(og._successSubheadline, titleWidth);
+                int titleH = Math.Max(Theme.Dp(card, 44), Theme.LabelHeight(owner._successHeadline, titleWidth));
+                int subtitleH = Theme.LabelHeight(owner._successSubheadline, titleWidth);
                 headerText.RowStyles[0].Height = titleH;
                 int headerH = Math.Max(Theme.Dp(card, 98), titleH + subtitleH + headerText.Padding.Vertical + Theme.Dp(card, 8));
                 layout.RowStyles[0].Height = headerH;
 
                 int valueWidth = Math.Max(1, width - table.Padding.Horizontal - Theme.Dp(card, 170));
                 int tableH = table.Padding.Vertical + table.Margin.Vertical;
-                Label[] values = new Label[] { og._successFile, og._successPublisher, og._successHash, og._successTimestamp };
+                Label[] values = new Label[] { owner._successFile, owner._successPublisher, owner._successHash, owner._successTimestamp };
                 for (int i = 0; i < values.Length; i++)
                 {
                     int rowH = Math.Max(Theme.Dp(card, 52), Theme.LabelHeight(values[i], valueWidth - values[i].Margin.Horizontal) + values[i].Margin.Vertical);
@@ -34,7 +34,7 @@ internal sealed partial class MainForm : Form
                 }
                 layout.RowStyles[1].Height = Math.Max(Theme.Dp(card, 250), tableH);
 
-                int reportH = Math.Max(Theme.Dp(card, 58), Theme.LabelHeight(og._reportStatus, width));
+                int reportH = Math.Max(Theme.Dp(card, 58), Theme.LabelHeight(owner._reportStatus, width));
                 layout.RowStyles[3].SizeType = SizeType.Absolute;
                 layout.RowStyles[3].Height = reportH;
                 int requiredCardHeight = card.Padding.Vertical + headerH + (int)layout.RowStyles[1].Height + Theme.Dp(card, 72) + reportH;
@@ -49,17 +49,12 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        internal void ArrangeOnLayout(object? b, LayoutEventArgs e)
+        internal void ArrangeOnLayout(object? sender, LayoutEventArgs e)
         {
             Arrange();
         }
 
-        internal void ArrangeOnEvent1(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent2(object? b, EventArgs e)
+        internal void ArrangeOnChange(object? sender, EventArgs e)
         {
             Arrange();
         }
@@ -301,7 +296,7 @@ internal sealed partial class MainForm : Form
         {
         }
 
-        internal void PaintBorder(object? b, PaintEventArgs e)
+        internal void PaintBorder(object? sender, PaintEventArgs e)
         {
             using Pen pen = new(Theme.Border);
             e.Graphics.DrawLine(pen, 0, header.Height - 1, header.Width, header.Height - 1);
@@ -343,37 +338,12 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        internal void ArrangeOnLayout(object? b, LayoutEventArgs e)
+        internal void ArrangeOnLayout(object? sender, LayoutEventArgs e)
         {
             Arrange();
         }
 
-        internal void ArrangeOnEvent1(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent2(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent3(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent4(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent5(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent6(object? b, EventArgs e)
+        internal void ArrangeOnChange(object? sender, EventArgs e)
         {
             Arrange();
         }
@@ -391,7 +361,7 @@ internal sealed partial class MainForm : Form
         {
         }
 
-        internal void PaintBorder(object? b, PaintEventArgs e)
+        internal void PaintBorder(object? sender, PaintEventArgs e)
         {
             using Pen pen = new(Theme.Border);
             e.Graphics.DrawLine(pen, 0, 0, footer.Width, 0);
@@ -421,22 +391,12 @@ internal sealed partial class MainForm : Form
             }
         }
 
-        internal void ArrangeOnLayout(object? b, LayoutEventArgs e)
+        internal void ArrangeOnLayout(object? sender, LayoutEventArgs e)
         {
             Arrange();
         }
 
-        internal void ArrangeOnEvent1(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent2(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent3(object? b, EventArgs e)
+        internal void ArrangeOnChange(object? sender, EventArgs e)
         {
             Arrange();
         }
@@ -533,32 +493,12 @@ internal sealed partial class MainForm : Form
             return Theme.Dp(card, value);
         }
 
-        internal void ArrangeOnLayout(object? b, LayoutEventArgs e)
+        internal void ArrangeOnLayout(object? sender, LayoutEventArgs e)
         {
             Arrange();
         }
 
-        internal void ArrangeOnEvent1(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent2(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent3(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent4(object? b, EventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnEvent5(object? b, EventArgs e)
+        internal void ArrangeOnChange(object? sender, EventArgs e)
         {
             Arrange();
         }

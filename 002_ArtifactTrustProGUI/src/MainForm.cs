@@ -69,7 +69,7 @@ internal sealed partial class MainForm : Form
     private readonly Button _openReportButton = new() { Text = "Open signing report" };
     private readonly Button _openFolderButton = new() { Text = "Open file location" };
     private readonly Button _copyHashButton = new() { Text = "Copy SHA-256" };
-    private ag? _successArrangement;
+    private SuccessCardArrangement? _successArrangement;
 
     private int _pageIndex;
     private bool _busy;
@@ -277,13 +277,13 @@ internal sealed partial class MainForm : Form
         var arrangement = new HeaderArrangement { header = header, layout = layout, copy = copy, owner = this };
         header.Paint += arrangement.PaintBorder;
         header.Layout += arrangement.ArrangeOnLayout;
-        header.SizeChanged += arrangement.ArrangeOnEvent1;
-        _headerTitle.TextChanged += arrangement.ArrangeOnEvent2;
-        _headerSubtitle.TextChanged += arrangement.ArrangeOnEvent3;
-        _headerTitle.FontChanged += arrangement.ArrangeOnEvent4;
-        _headerSubtitle.FontChanged += arrangement.ArrangeOnEvent5;
+        header.SizeChanged += arrangement.ArrangeOnChange;
+        _headerTitle.TextChanged += arrangement.ArrangeOnChange;
+        _headerSubtitle.TextChanged += arrangement.ArrangeOnChange;
+        _headerTitle.FontChanged += arrangement.ArrangeOnChange;
+        _headerSubtitle.FontChanged += arrangement.ArrangeOnChange;
 #if NET
-        header.DpiChangedAfterParent += arrangement.ArrangeOnEvent6;
+        header.DpiChangedAfterParent += arrangement.ArrangeOnChange;
 #endif
         return header;
     }
@@ -313,10 +313,10 @@ internal sealed partial class MainForm : Form
         var arrangement = new FooterArrangement { footer = footer, owner = this };
         footer.Paint += arrangement.PaintBorder;
         footer.Layout += arrangement.ArrangeOnLayout;
-        _nextButton.SizeChanged += arrangement.ArrangeOnEvent1;
-        _backButton.SizeChanged += arrangement.ArrangeOnEvent2;
+        _nextButton.SizeChanged += arrangement.ArrangeOnChange;
+        _backButton.SizeChanged += arrangement.ArrangeOnChange;
 #if NET
-        footer.DpiChangedAfterParent += arrangement.ArrangeOnEvent3;
+        footer.DpiChangedAfterParent += arrangement.ArrangeOnChange;
 #endif
         return footer;
     }
@@ -460,19 +460,19 @@ internal sealed partial class MainForm : Form
         {
             var layout = (TableLayoutPanel)card.Controls[0];
             var headline = (TableLayoutPanel)layout.Controls[0];
-            _successArrangement = new ag
+            _successArrangement = new SuccessCardArrangement
             {
                 card = card,
                 layout = layout,
                 headerText = (TableLayoutPanel)headline.Controls[1],
                 table = (TableLayoutPanel)_singleResultDetails,
-                og = this
+                owner = this
             };
         }
         _successArrangement.Arrange();
     }
 
-    private sealed partial class ag
+    private sealed partial class SuccessCardArrangement
     {
         public bool arranging;
 
@@ -484,6 +484,6 @@ internal sealed partial class MainForm : Form
 
         public TableLayoutPanel table = null!;
 
-        public MainForm og = null!;
+        public MainForm owner = null!;
     }
 }
