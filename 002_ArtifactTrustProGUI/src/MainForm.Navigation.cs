@@ -180,7 +180,6 @@ internal sealed partial class MainForm:Form
   _reportStatus.UseMnemonic=false;
   layout.Controls.Add(_reportStatus,0,3);
   card.Controls.Add(layout);
-  bool arranging=false;
   card.Layout += delegate { ArrangeSuccessCard(card); };
 #if NET
   card.DpiChangedAfterParent += delegate { ArrangeSuccessCard(card); };

@@ -66,30 +66,18 @@ internal sealed partial class MainForm : Form
 
         public AzureIdentity restoredIdentity;
 
-        public Action<WorkflowProgress> progressHandler;
-
-        public SignInRestoreScope()
-        {
-        }
-
         internal async Task RestoreAsync(CancellationToken ct)
         {
-            Action<WorkflowProgress> action;
-            if ((action = progressHandler) == null)
+            Progress<WorkflowProgress> progress = new(delegate (WorkflowProgress p)
             {
-                action = (progressHandler = delegate (WorkflowProgress p)
-                {
-                    owner._footerStatus.Text = p.Detail;
-                    owner._identityPanel.Visible = true;
-                    owner._identityPanel.BackColor = Color.FromArgb(239, 248, 255);
-                    owner._identityDetails.BackColor = owner._identityPanel.BackColor;
-                    owner._identityName.ForeColor = Theme.Blue500;
-                    owner._identityName.Text = p.Stage;
-                    owner._identityDetails.Text = p.Detail;
-                });
-            }
-
-            Progress<WorkflowProgress> progress = new(action);
+                owner._footerStatus.Text = p.Detail;
+                owner._identityPanel.Visible = true;
+                owner._identityPanel.BackColor = Color.FromArgb(239, 248, 255);
+                owner._identityDetails.BackColor = owner._identityPanel.BackColor;
+                owner._identityName.ForeColor = Theme.Blue500;
+                owner._identityName.Text = p.Stage;
+                owner._identityDetails.Text = p.Detail;
+            });
             restoredIdentity = await owner._workflow.TryRestoreSignInAsync(progress, ct);
         }
     }
@@ -100,12 +88,6 @@ internal sealed partial class MainForm : Form
 
         public bool signInCompleted;
 
-        public Action<WorkflowProgress> progressHandler;
-
-        public SignInScope()
-        {
-        }
-
         internal async Task SignInAsync(CancellationToken ct)
         {
             if (owner._identity != null)
@@ -115,13 +97,7 @@ internal sealed partial class MainForm : Form
             }
 
             owner._signInButton.Text = "Waiting for Microsoft…";
-            Action<WorkflowProgress> action;
-            if ((action = progressHandler) == null)
-            {
-                action = (progressHandler = ShowProgress);
-            }
-
-            Progress<WorkflowProgress> progress = new(action);
+            Progress<WorkflowProgress> progress = new(ShowProgress);
             AzureIdentity identity = await owner._workflow.SignInAsync(progress, ct);
             owner.BindIdentity(identity);
             owner.RestoreForegroundAfterBrowserSignIn();
@@ -149,33 +125,13 @@ internal sealed partial class MainForm : Form
 
         public bool discoveryCompleted;
 
-        public Action<WorkflowProgress> progressHandler;
-
-        public Func<AzureSubscription, bool> subscriptionFilter;
-
-        public DiscoveryScope()
-        {
-        }
-
         internal async Task DiscoverAsync(CancellationToken ct)
         {
             owner._azureHint.Text = WithCertificateEmailNotice("Discovering your Azure subscriptions and signing resources…");
-            Action<WorkflowProgress> action;
-            if ((action = progressHandler) == null)
-            {
-                action = (progressHandler = ShowProgress);
-            }
-
-            Progress<WorkflowProgress> progress = new(action);
+            Progress<WorkflowProgress> progress = new(ShowProgress);
             AzureDiscoveryResult result = await owner._workflow.DiscoverAzureResourcesAsync(owner._identity, subscriptionId, progress, ct);
             owner._azureResources = result;
-            Func<AzureSubscription, bool> filter;
-            if ((filter = subscriptionFilter) == null)
-            {
-                filter = (subscriptionFilter = HasSigningAccount);
-            }
-
-            owner._discoveredSubscriptionId = subscriptionId ?? result.Subscriptions.FirstOrDefault(filter)?.Id;
+            owner._discoveredSubscriptionId = subscriptionId ?? result.Subscriptions.FirstOrDefault(HasSigningAccount)?.Id;
             if (owner._subscriptionBox.DataSource == null)
             {
                 owner._subscriptionBox.DisplayMember = "Name";
@@ -228,21 +184,9 @@ internal sealed partial class MainForm : Form
 
         public MainForm owner;
 
-        public Func<string, SigningRequest> requestFactory;
-
-        public BatchSigningScope()
-        {
-        }
-
         internal async Task SignAsync(CancellationToken ct)
         {
-            Func<string, SigningRequest> factory;
-            if ((factory = requestFactory) == null)
-            {
-                factory = (requestFactory = CreateRequest);
-            }
-
-            SigningRequest[] requests = files.Select(factory).ToArray();
+            SigningRequest[] requests = files.Select(CreateRequest).ToArray();
             Progress<WorkflowProgress> progress = new(owner.ApplyProgress);
             BatchSigningResult result = await BatchSigning.RunAsync(owner._workflow, requests, progress, ct);
             owner._batchResult = result;
@@ -259,10 +203,6 @@ internal sealed partial class MainForm : Form
     private sealed class PrerequisiteDiagnosticScope
     {
         public string diagnostic;
-
-        public PrerequisiteDiagnosticScope()
-        {
-        }
 
         internal PrerequisiteCheck ApplyDiagnostic(PrerequisiteCheck item, int index)
         {
@@ -291,10 +231,6 @@ internal sealed partial class MainForm : Form
         public TableLayoutPanel copy;
 
         public MainForm owner;
-
-        public HeaderArrangement()
-        {
-        }
 
         internal void PaintBorder(object? sender, PaintEventArgs e)
         {
@@ -356,10 +292,6 @@ internal sealed partial class MainForm : Form
         public bool arranging;
 
         public MainForm owner;
-
-        public FooterArrangement()
-        {
-        }
 
         internal void PaintBorder(object? sender, PaintEventArgs e)
         {
@@ -425,10 +357,6 @@ internal sealed partial class MainForm : Form
         public RoundedPanel firstConnection;
 
         public MainForm owner;
-
-        public SignInCardArrangement()
-        {
-        }
 
         internal void Arrange()
         {
@@ -502,10 +430,5 @@ internal sealed partial class MainForm : Form
         {
             Arrange();
         }
-    }
-
-    private static class CachedDelegates
-    {
-        public static Func<char, bool>? CharPredicate;
     }
 }
