@@ -75,7 +75,7 @@ internal sealed class SimplePdfDocument : IDisposable
     {
         using var graphics = CreateGraphics(Page);
         using var brush = new SolidBrush(ToColor(r, g, b));
-        var rect = new RectangleF((float)Scale(x), (float)Scale(_height - y - height), (float)Scale(width), (float)Scale(height));
+        var rect = new RectangleF(Scale(x), Scale(_height - y - height), Scale(width), Scale(height));
         float radius = Math.Min(Scale(7), Math.Min(rect.Width, rect.Height) / 2);
         using var path = new GraphicsPath();
         path.AddArc(rect.Left, rect.Top, radius * 2, radius * 2, 180, 90);
@@ -101,7 +101,7 @@ internal sealed class SimplePdfDocument : IDisposable
         }
 
         using var graphics = CreateGraphics(Page);
-        var target = new RectangleF((float)Scale(x), (float)Scale(_height - y - height), (float)Scale(width), (float)Scale(height));
+        var target = new RectangleF(Scale(x), Scale(_height - y - height), Scale(width), Scale(height));
         // Keep the image's aspect ratio and center it in the target box,
         // so a tall mark isn't stretched into a wide bar.
         float scale = Math.Min(target.Width / _logo!.Width, target.Height / _logo.Height);
