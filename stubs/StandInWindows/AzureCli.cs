@@ -38,12 +38,12 @@ internal static class AzureCli
     internal static List<JsonObject>? Session()
     {
         if (!File.Exists(ProfilePath) || !File.Exists(TokenCachePath)) return null;
-        var subscriptions = ParseFile(ProfilePath).A("subscriptions").ToList();
+        var subscriptions = ParseFile(ProfilePath).ObjectsAt("subscriptions").ToList();
         return subscriptions.Count > 0 ? subscriptions : null;
     }
 
     internal static IEnumerable<Pair> Accounts() =>
-        Data.A("subscriptions").SelectMany(s => s.A("accounts").Select(a => (s, a)));
+        Data.ObjectsAt("subscriptions").SelectMany(s => s.ObjectsAt("accounts").Select(a => (s, a)));
 
     private static string AccountId(Pair p) =>
         "/subscriptions/" + p.Subscription.Str("id") + "/resourceGroups/" + p.Account.Str("resourceGroup") + "/providers/" + AccountType + "/" + p.Account.Str("name");
@@ -91,7 +91,7 @@ internal static class AzureCli
             case "account list":
                 return Print(session);
             case "ad signed-in-user show":
-                return Print(Data.O("user"));
+                return Print(Data.ObjectAt("user"));
             case "resource list":
                 return Print(Same(Opt(args, "--resource-type"), AccountType) ? accounts.Select(AccountJson) : Enumerable.Empty<object>());
             case "resource show":
@@ -105,7 +105,7 @@ internal static class AzureCli
                 string? accountName = Opt(args, "--account-name"), group = Opt(args, "--resource-group");
                 var match = accounts.FirstOrDefault(p => Same(p.Account.Str("name"), accountName) && Same(p.Account.Str("resourceGroup"), group));
                 if (match.Account == null) return Fail(3, "(ResourceNotFound) The Resource '" + AccountType + "/" + accountName + "' was not found.");
-                return Print(match.Account.A("profiles").Select(p => Obj("id", AccountId(match) + "/certificateProfiles/" + p.Str("name"), "name", p.Str("name"),
+                return Print(match.Account.ObjectsAt("profiles").Select(p => Obj("id", AccountId(match) + "/certificateProfiles/" + p.Str("name"), "name", p.Str("name"),
                     "profileType", p.Str("profileType"), "status", p.Str("status"), "certificates", new[] { Obj("subjectName", p.Str("subjectName")) })));
         }
         return Fail(2, "'" + args.FirstOrDefault() + "' is misspelled or not recognized by the system.");
@@ -138,7 +138,7 @@ internal static class AzureCli
     private static int Login(string? tenantArg)
     {
         var data = Data;
-        string? tenant = data.O("tenant").Str("id"), upn = data.O("user").Str("userPrincipalName");
+        string? tenant = data.ObjectAt("tenant").Str("id"), upn = data.ObjectAt("user").Str("userPrincipalName");
         Console.Error.WriteLine("A web browser has been opened at https://login.microsoftonline.com/" + (tenantArg ?? "organizations") +
             "/oauth2/v2.0/authorize. Please continue the login in the web browser.");
         Thread.Sleep(TimeSpan.FromSeconds(double.TryParse(Env("STANDIN_LOGIN_SECONDS"), out double s) ? s : 1));
@@ -146,7 +146,7 @@ internal static class AzureCli
         {
             return Fail(1, "AADSTS90002: Tenant '" + tenantArg + "' not found.");
         }
-        var subscriptions = data.A("subscriptions").Select((sub, i) => Obj("id", sub.Str("id"),
+        var subscriptions = data.ObjectsAt("subscriptions").Select((sub, i) => Obj("id", sub.Str("id"),
             "isDefault", i == 0, "name", sub.Str("name"), "state", sub.Str("state"), "tenantId", tenant,
             "user", Obj("name", upn, "type", "user"))).ToList();
         Directory.CreateDirectory(ConfigDir);

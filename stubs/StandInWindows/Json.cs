@@ -18,10 +18,10 @@ internal static class Json
 
     public static string? Str(this JsonObject? o, string key) => o != null && o.TryGetValue(key, out object? v) ? v as string : null;
 
-    public static JsonObject O(this JsonObject o, string key) =>
+    public static JsonObject ObjectAt(this JsonObject o, string key) =>
         o.TryGetValue(key, out object? v) && v is JsonObject d ? d : Obj();
 
-    public static IEnumerable<JsonObject> A(this JsonObject o, string key) =>
+    public static IEnumerable<JsonObject> ObjectsAt(this JsonObject o, string key) =>
         o.TryGetValue(key, out object? v) && v is List<object?> l ? l.OfType<JsonObject>() : Enumerable.Empty<JsonObject>();
 
     public static JsonObject ParseFile(string path) =>

@@ -79,7 +79,7 @@ internal static class Signing
         string? accountName = metadata.Str("CodeSigningAccountName"), profileName = metadata.Str("CertificateProfileName");
         var match = Accounts().FirstOrDefault(p => Same(p.Account.Str("name"), accountName)
             && Same(p.Account.Str("accountUri")?.TrimEnd('/'), metadata.Str("Endpoint")?.TrimEnd('/')));
-        var profile = match.Account?.A("profiles").FirstOrDefault(p => Same(p.Str("name"), profileName) && p.Str("status") == "Active");
+        var profile = match.Account?.ObjectsAt("profiles").FirstOrDefault(p => Same(p.Str("name"), profileName) && p.Str("status") == "Active");
         if (match.Account == null) return Error("no Artifact Signing account '" + accountName + "' at " + metadata.Str("Endpoint"));
         if (profile == null) return Error("no active certificate profile '" + profileName + "' in account " + accountName);
         if (signed) return Error(file + " already holds a signature.");
