@@ -48,16 +48,6 @@ internal sealed partial class MainForm : Form
                 arranging = false;
             }
         }
-
-        internal void ArrangeOnLayout(object? sender, LayoutEventArgs e)
-        {
-            Arrange();
-        }
-
-        internal void ArrangeOnChange(object? sender, EventArgs e)
-        {
-            Arrange();
-        }
     }
 
     private sealed class SignInRestoreScope
