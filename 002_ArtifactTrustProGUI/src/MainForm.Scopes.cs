@@ -58,7 +58,7 @@ internal sealed partial class MainForm : Form
 
         internal async Task RestoreAsync(CancellationToken ct)
         {
-            Progress<WorkflowProgress> progress = new(delegate (WorkflowProgress p)
+            Progress<WorkflowProgress> progress = new(p =>
             {
                 owner._footerStatus.Text = p.Detail;
                 owner._identityPanel.Visible = true;
@@ -147,7 +147,7 @@ internal sealed partial class MainForm : Form
             }
 
             owner.RefreshAzureSelections();
-            owner._azureHint.Text = WithCertificateEmailNotice((owner._azureResources.Subscriptions.Count != 0) ? "Select an existing subscription, signing account, and certificate profile. The program will verify access before signing." : "No accessible Azure subscriptions were found for this Microsoft account.");
+            owner._azureHint.Text = WithCertificateEmailNotice(owner._azureResources.Subscriptions.Count != 0 ? "Select an existing subscription, signing account, and certificate profile. The program will verify access before signing." : "No accessible Azure subscriptions were found for this Microsoft account.");
             discoveryCompleted = true;
         }
 
@@ -158,7 +158,7 @@ internal sealed partial class MainForm : Form
 
         internal bool HasSigningAccount(AzureSubscription subscription)
         {
-            return owner._azureResources.Accounts.Any((SigningAccount account) => account.ResourceId.StartsWith("/subscriptions/" + subscription.Id + "/", StringComparison.OrdinalIgnoreCase));
+            return owner._azureResources.Accounts.Any(account => account.ResourceId.StartsWith("/subscriptions/" + subscription.Id + "/", StringComparison.OrdinalIgnoreCase));
         }
     }
 
@@ -230,7 +230,7 @@ internal sealed partial class MainForm : Form
 
         internal void Arrange()
         {
-            if (arranging || !(header.Parent is TableLayoutPanel parent) || header.ClientSize.Width < Theme.Dp(header, 300))
+            if (arranging || header.Parent is not TableLayoutPanel parent || header.ClientSize.Width < Theme.Dp(header, 300))
             {
                 return;
             }
@@ -291,7 +291,7 @@ internal sealed partial class MainForm : Form
 
         internal void Arrange()
         {
-            if (arranging || !(footer.Parent is TableLayoutPanel parent))
+            if (arranging || footer.Parent is not TableLayoutPanel parent)
             {
                 return;
             }
@@ -362,7 +362,7 @@ internal sealed partial class MainForm : Form
                 bool grouped = card.ClientSize.Width >= Scale(580);
                 emblem.Visible = grouped;
                 emblem.SetBounds(pad, pad, Scale(58), Scale(58));
-                int textLeft = (grouped ? Scale(110) : pad);
+                int textLeft = grouped ? Scale(110) : pad;
                 int textWidth = Math.Max(Scale(160), card.ClientSize.Width - textLeft - pad);
                 int y = pad;
                 heading.SetBounds(textLeft, y, textWidth, Theme.LabelHeight(heading, textWidth));
@@ -371,7 +371,7 @@ internal sealed partial class MainForm : Form
                 y += security.Height + Scale(16);
                 int innerWidth = Math.Max(1, textWidth - Scale(32));
                 int noticeY = Scale(14);
-                Label[] noticeLabels = new Label[4] { noticeEyebrow, noticeTitle, noticeSteps, noticeBody };
+                Label[] noticeLabels = new Label[] { noticeEyebrow, noticeTitle, noticeSteps, noticeBody };
                 foreach (Label notice in noticeLabels)
                 {
                     notice.SetBounds(Scale(16), noticeY, innerWidth, Theme.LabelHeight(notice, innerWidth));
@@ -383,11 +383,11 @@ internal sealed partial class MainForm : Form
                 owner._signInButton.SetBounds(textLeft, y, owner._signInButton.MinimumSize.Width, Scale(46));
                 int secondX = textLeft + owner._signInButton.Width + Scale(12);
                 bool stackSecond = owner._signInButton.Width + Scale(12) + owner._signInSecondaryButton.MinimumSize.Width > textWidth;
-                owner._signInSecondaryButton.SetBounds(stackSecond ? textLeft : secondX, stackSecond ? (y + Scale(56)) : y, owner._signInSecondaryButton.MinimumSize.Width, Scale(46));
-                y += Scale(46) + (owner._signInSecondaryButton.Visible & stackSecond ? Scale(56) : 0) + Scale(16);
-                int innerWidth2 = Math.Max(1, textWidth - Scale(28));
-                owner._identityName.SetBounds(Scale(14), Scale(10), innerWidth2, Theme.LabelHeight(owner._identityName, innerWidth2));
-                owner._identityDetails.SetBounds(Scale(14), owner._identityName.Bottom + Scale(4), innerWidth2, Scale(44));
+                owner._signInSecondaryButton.SetBounds(stackSecond ? textLeft : secondX, stackSecond ? y + Scale(56) : y, owner._signInSecondaryButton.MinimumSize.Width, Scale(46));
+                y += Scale(46) + (owner._signInSecondaryButton.Visible && stackSecond ? Scale(56) : 0) + Scale(16);
+                int identityTextWidth = Math.Max(1, textWidth - Scale(28));
+                owner._identityName.SetBounds(Scale(14), Scale(10), identityTextWidth, Theme.LabelHeight(owner._identityName, identityTextWidth));
+                owner._identityDetails.SetBounds(Scale(14), owner._identityName.Bottom + Scale(4), identityTextWidth, Scale(44));
                 owner._identityPanel.SetBounds(textLeft, y, textWidth, owner._identityDetails.Bottom + Scale(10));
                 if (owner._identityPanel.Visible)
                 {
