@@ -195,7 +195,7 @@ internal sealed partial class MainForm:Form
   {
    if(_automaticSetupStarted)return;
    _automaticSetupStarted=true;
-   await System.Threading.Tasks.Task.Yield();
+   await Task.Yield();
    await PrepareSystemAsync();
   };
   _backButton.Click+=delegate{GoBack();};
@@ -250,7 +250,7 @@ internal sealed partial class MainForm:Form
    try { Clipboard.SetText(value); _footerStatus.Text=_batchResult!=null ? "File list and SHA-256 hashes copied to the clipboard." : "Final SHA-256 copied to the clipboard."; }
    catch(Exception ex) { MessageBox.Show(ex.Message,"Unable to copy SHA-256",MessageBoxButtons.OK,MessageBoxIcon.Warning); }
   };
-  KeyDown+=delegate(object? _,KeyEventArgs e)
+  KeyDown+=(_,e)=>
   {
    if(e.KeyCode==Keys.Escape&&_busy)
    {

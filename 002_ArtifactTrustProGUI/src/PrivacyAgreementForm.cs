@@ -359,8 +359,8 @@ internal sealed class PrivacyAgreementForm : Form
             SetMeasuredRow(_rightLayout, 0, headerHeight);
 
             var shell = (TableLayoutPanel)_noticeTextLayout!.Parent!;
-            var contentIconWidth = (int)Math.Ceiling(shell.ColumnStyles[0].Width); // fixed accent-column width
-            var noticeInnerWidth = Math.Max(1, viewport - _contentLayout!.Padding.Horizontal - _noticePanel!.Margin.Horizontal - _noticePanel.Padding.Horizontal - shell.Padding.Horizontal - contentIconWidth - _noticeTextLayout.Padding.Horizontal);
+            var accentColumnWidth = (int)Math.Ceiling(shell.ColumnStyles[0].Width); // fixed accent-column width
+            var noticeInnerWidth = Math.Max(1, viewport - _contentLayout!.Padding.Horizontal - _noticePanel!.Margin.Horizontal - _noticePanel.Padding.Horizontal - shell.Padding.Horizontal - accentColumnWidth - _noticeTextLayout.Padding.Horizontal);
             var noticeTitleHeight = Theme.LabelHeight(_noticeTitleLabel, noticeInnerWidth);
             var noticeBodyHeight = Theme.LabelHeight(_noticeBodyLabel, noticeInnerWidth);
             SetMeasuredRow(_noticeTextLayout, 0, noticeTitleHeight);
@@ -384,7 +384,7 @@ internal sealed class PrivacyAgreementForm : Form
                 _footerLayout.ColumnStyles[2].Width = MeasureButtonWidth(_acceptButton, 212) + _acceptButton.Margin.Horizontal;
                 var statusHeight = Theme.LabelHeight(_statusLabel, footerWidth);
                 var checkboxWidth = Math.Max(1, footerWidth - Theme.Dp(this, 32) - _agreementCheckBox.Padding.Horizontal);
-                var checkboxText = System.Windows.Forms.TextRenderer.MeasureText(_agreementCheckBox.Text, _agreementCheckBox.Font, new Size(checkboxWidth, Theme.Dp(this, 4096)), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+                var checkboxText = TextRenderer.MeasureText(_agreementCheckBox.Text, _agreementCheckBox.Font, new Size(checkboxWidth, Theme.Dp(this, 4096)), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
                 var checkboxHeight = Math.Max(_agreementCheckBox.Font.Height, checkboxText.Height) + _agreementCheckBox.Padding.Vertical + Theme.Dp(this, 8);
                 var buttonHeight = Math.Max(MeasureButtonHeight(_declineButton), MeasureButtonHeight(_acceptButton));
                 SetMeasuredRow(_footerLayout, 0, statusHeight);
@@ -421,13 +421,13 @@ internal sealed class PrivacyAgreementForm : Form
 
     private int MeasureButtonWidth(Button button, int minimumWidth)
     {
-        var textSize = System.Windows.Forms.TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+        var textSize = TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         return Math.Max(minimumWidth, textSize.Width + button.Padding.Horizontal + Theme.Dp(this, 24));
     }
 
     private int MeasureButtonHeight(Button button)
     {
-        var textSize = System.Windows.Forms.TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+        var textSize = TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         return Math.Max(44, textSize.Height + button.Padding.Vertical + Theme.Dp(this, 12));
     }
 
@@ -612,9 +612,9 @@ internal sealed class PrivacyAgreementForm : Form
         ValidateLabelText(_statusLabel, "agreement status");
         ValidateButtonText(_declineButton, "Decline and exit");
         ValidateButtonText(_acceptButton, "Accept and continue");
-        var declaredHeight = System.Windows.Forms.TextRenderer.MeasureText(_agreementCheckBox.Text, _agreementCheckBox.Font, new Size(Math.Max(1, _agreementCheckBox.Width - 32), 4096), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Height;
-        if (declaredHeight > _agreementCheckBox.Height + 3)
-            throw new InvalidOperationException($"The privacy acknowledgement needs {declaredHeight}px but has {_agreementCheckBox.Height}px.");
+        var requiredHeight = TextRenderer.MeasureText(_agreementCheckBox.Text, _agreementCheckBox.Font, new Size(Math.Max(1, _agreementCheckBox.Width - 32), 4096), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding).Height;
+        if (requiredHeight > _agreementCheckBox.Height + 3)
+            throw new InvalidOperationException($"The privacy acknowledgement needs {requiredHeight}px but has {_agreementCheckBox.Height}px.");
     }
 
     private static void ValidateContained(Control control, string name)
@@ -633,7 +633,7 @@ internal sealed class PrivacyAgreementForm : Form
         var padding = label.Padding;
         var maxWidth = Math.Max(1, label.ClientSize.Width - padding.Horizontal);
         var maxHeight = Math.Max(1, label.ClientSize.Height - padding.Vertical);
-        var measured = System.Windows.Forms.TextRenderer.MeasureText(label.Text, label.Font, new Size(maxWidth, 4096), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+        var measured = TextRenderer.MeasureText(label.Text, label.Font, new Size(maxWidth, 4096), TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         if (measured.Height > maxHeight + 3)
 #if NET
             throw new InvalidOperationException($"The {name} text is clipped. Needed={measured}; Available={label.ClientSize}; Dpi={label.DeviceDpi}; Font={label.Font.Name} {label.Font.SizeInPoints}pt; Parent={label.Parent?.ClientSize}.");
@@ -646,7 +646,7 @@ internal sealed class PrivacyAgreementForm : Form
     {
         if (!string.Equals(button.Text, expectedText, StringComparison.Ordinal))
             throw new InvalidOperationException($"The button text changed unexpectedly. Expected='{expectedText}' Actual='{button.Text}'.");
-        var measured = System.Windows.Forms.TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
+        var measured = TextRenderer.MeasureText(button.Text, button.Font, Size.Empty, TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding);
         if (measured.Width + button.Padding.Horizontal + 18 > button.ClientSize.Width || measured.Height + button.Padding.Vertical + 4 > button.ClientSize.Height)
             throw new InvalidOperationException($"The '{expectedText}' button text is clipped. Needed={measured}; Available={button.ClientSize}.");
     }

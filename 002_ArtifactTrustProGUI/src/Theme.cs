@@ -70,13 +70,13 @@ internal static class Theme
         Size preferred = label.GetPreferredSize(new Size(textWidth, probe));
         int textBoxWidth = Math.Max(1, textWidth - label.Padding.Horizontal);
         TextFormatFlags wrapFlags = TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix | TextFormatFlags.NoPadding;
-        int doubledHeight = TextRenderer.MeasureText(label.Text, label.Font, new Size(textBoxWidth, probe), wrapFlags).Height;
+        int wrappedHeight = TextRenderer.MeasureText(label.Text, label.Font, new Size(textBoxWidth, probe), wrapFlags).Height;
         int textBoxHeight = TextRenderer.MeasureText(
             label.Text,
             label.Font,
             new Size(textBoxWidth, probe),
             wrapFlags | TextFormatFlags.TextBoxControl).Height;
-        int lineHeight = Math.Max(label.Font.Height, Math.Max(doubledHeight, textBoxHeight));
+        int lineHeight = Math.Max(label.Font.Height, Math.Max(wrappedHeight, textBoxHeight));
         return Math.Min(
             probe,
             Math.Max(preferred.Height, lineHeight + label.Padding.Vertical) + Dp(label, 3));
